@@ -1,0 +1,18 @@
+namespace DicomCore;
+
+/// <summary>
+/// Decodes a JPEG 2000 (TS 1.2.840.10008.1.2.4.90/91) PixelData fragment, either a raw
+/// codestream or a JP2 file, into a <see cref="CodecImage"/>.
+/// </summary>
+internal static class JPEG2000Decoder
+{
+    /// <summary>Locates the codestream in the fragment and decodes it.</summary>
+    internal static CodecImage Decode(byte[] data)
+    {
+        (int off, int length) = CodestreamLocator.CodestreamRange(data);
+        // Offset and length come from the locator, and the decoder reads only that range of the
+        // array.
+        var decoder = new CodestreamDecoder(data, off, length);
+        return decoder.Decode();
+    }
+}
