@@ -296,7 +296,7 @@ internal sealed class LicenseWindow : Window
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto") };
             // A school license is not tied to one machine, so its row shows the site wording
             // instead of the machine code.
-            bool school = license.Kind == LicenseKind.School;
+            bool school = license.Kind == LicenseKind.Site;
             (string, string)[] rows =
             {
                 (L.T("Licensee"), license.Licensee),

@@ -9,8 +9,3 @@ internal static class LicenseKey
 }
 
 internal enum Edition { Students, Teachers }
-
-/// <summary>
-/// Image interaction tools, one per mode.
-/// </summary>
-internal enum Tool { WindowLevel, Pan, Zoom, Measure, Angle, Probe }

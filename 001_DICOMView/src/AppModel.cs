@@ -58,7 +58,7 @@ internal sealed class AppModel : Observable
 	{
 		SelectedSeriesId = null;
 		Viewer.Show(null);
-		Viewer.ClearMeasurements(andPosition: true);
+		Viewer.ClearMeasurements(allFrames: true);
 		Library.Clear();
 	}
 

@@ -193,7 +193,7 @@ internal static class SelfTest
         var seed = Ed25519.NewSeed();
         // The issue date is fixed by a day offset, so the signed content is identical on every
         // run.
-        var test = new License(LicenseKind.Personal, License.RandomSerial(), new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(2465),
+        var test = new License(LicenseKind.Perpetual, License.RandomSerial(), new DateTime(2020, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(2465),
                                ThisMachine.Fingerprint, "Studio Prova – Città");
         var codice = LicenseCodec.Sign(test, seed);
         var doc = LicenseCodec.Document(test, codice);

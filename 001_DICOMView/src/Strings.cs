@@ -128,6 +128,8 @@ internal static class Strings
         ["Show License File"] = "Mostra file licenza",
         ["Show image information"] = "Mostra le informazioni dell’immagine",
         ["Show in File Explorer"] = "Mostra in Esplora file",
+        ["Show in File Manager"] = "Mostra nel file manager",
+        ["Show in Finder"] = "Mostra nel Finder",
         ["Smooth Image"] = "Immagine smussata",
         ["Soft Tissue"] = "Tessuti molli",
         ["Subdural"] = "Subdurale",

@@ -106,6 +106,41 @@ public static class Renderer
     /// through unchanged).
     public static readonly WindowLevel ColorIdentity = new WindowLevel(127.5, 255, "Original");
 
+    /// <summary>
+    /// Maps a decoded frame to 8-bit display pixels: a grayscale frame through rescale and the VOI
+    /// function, mirrored when exactly one of Monochrome1 and Invert is set; a color frame through
+    /// the color VOI table. Null for a frame with no pixels.
+    /// </summary>
+    public static RenderedImage? Render(DecodedFrame frame, DisplayParameters p)
+    {
+        if (frame.IsColor)
+        {
+            var lut = ColorLUT(p);
+            var rgb = new byte[frame.Rgb.Length];
+            for (int i = 0; i < rgb.Length; i++)
+            {
+                rgb[i] = lut[frame.Rgb[i]];
+            }
+
+            return MakeImage(rgb, frame.Width, frame.Height, 3);
+        }
+
+        if (frame.Gray.Length == 0)
+        {
+            return null;
+        }
+
+        bool mirror = p.Monochrome1 != p.Invert;
+        var gray = new byte[frame.Gray.Length];
+        for (int i = 0; i < gray.Length; i++)
+        {
+            byte v = Voi(frame.Gray[i] * p.Slope + p.Intercept, p);
+            gray[i] = mirror ? (byte)(255 - v) : v;
+        }
+
+        return MakeImage(gray, frame.Width, frame.Height, 1);
+    }
+
     /// VOI lookup for one grayscale value.
     internal static byte Voi(double x, DisplayParameters p)
     {

@@ -62,6 +62,9 @@ public readonly struct DicomTag : IEquatable<DicomTag>, IComparable<DicomTag>
         }
     }
 
+    /// <summary>The value length that marks an undefined-length sequence, item or pixel data.</summary>
+    public const uint UndefinedLength = 0xFFFFFFFF;
+
     public static readonly DicomTag Item = new(0xFFFE, 0xE000);
     public static readonly DicomTag ItemDelimitation = new(0xFFFE, 0xE00D);
     public static readonly DicomTag SequenceDelimitation = new(0xFFFE, 0xE0DD);

@@ -168,7 +168,7 @@ namespace DicomCore
             private static int Log2Ceil(long v)
             {
                 int r = 0;
-                while (JPEGSwiftInt.Shl(1L, r) < v) r++;
+                while (SwiftShift.ShlI64(1L, r) < v) r++;
                 return r;
             }
 
