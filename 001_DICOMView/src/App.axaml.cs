@@ -30,7 +30,18 @@ namespace DICOMView
                 desktop.Exit += (_, _) => ArchiveExtractor.CleanUp();
 
                 if (StartupPaths.Count > 0)
+                {
                     Dispatcher.UIThread.Post(() => AppModel.Shared.Open(StartupPaths), DispatcherPriority.Background);
+                    // On a first run the files wait behind the activation screen, and open once
+                    // the trial or a licence lets the app be used.
+                    void OpenWhenUsable(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+                    {
+                        if (e.PropertyName != nameof(LicenseManager.CanUseApp) || !LicenseManager.Shared.CanUseApp) return;
+                        LicenseManager.Shared.PropertyChanged -= OpenWhenUsable;
+                        if (AppModel.Shared.Library.IsEmpty) AppModel.Shared.Open(StartupPaths);
+                    }
+                    LicenseManager.Shared.PropertyChanged += OpenWhenUsable;
+                }
 
                 if (OperatingSystem.IsWindows())
                 {
