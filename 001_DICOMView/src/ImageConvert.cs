@@ -23,7 +23,7 @@ internal static class ImageConvert
     }
 
     /// <summary>The pixels in BGRA order, fully opaque.</summary>
-    internal static byte[] ToBgra(RenderedImage image)
+    private static byte[] ToBgra(RenderedImage image)
     {
         int count = image.Width * image.Height, comp = image.Components;
         var bgra = new byte[count * 4];

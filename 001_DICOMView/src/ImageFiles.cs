@@ -16,28 +16,22 @@ internal static class ImageFiles
                 SaveTiff(image, path);
                 break;
             case ".jpg" or ".jpeg":
-                Encode(image, path, SKEncodedImageFormat.Jpeg, 95);
+                File.WriteAllBytes(path, Encoded(image, SKEncodedImageFormat.Jpeg, 95));
                 break;
             default:
-                Encode(image, path, SKEncodedImageFormat.Png, 100);
+                File.WriteAllBytes(path, Png(image));
                 break;
         }
     }
 
     /// <summary>The image encoded as PNG.</summary>
-    public static byte[] Png(RenderedImage image)
-    {
-        using var bitmap = ToSkia(image);
-        using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100) ?? throw new IOException("PNG encoding failed");
-        return data.ToArray();
-    }
+    public static byte[] Png(RenderedImage image) => Encoded(image, SKEncodedImageFormat.Png, 100);
 
-    private static void Encode(RenderedImage image, string path, SKEncodedImageFormat format, int quality)
+    private static byte[] Encoded(RenderedImage image, SKEncodedImageFormat format, int quality)
     {
         using var bitmap = ToSkia(image);
         using var data = bitmap.Encode(format, quality) ?? throw new IOException($"{format} encoding failed");
-        using var file = File.Create(path);
-        data.SaveTo(file);
+        return data.ToArray();
     }
 
     /// <summary>A grey image as an 8-bit grey bitmap, an RGB one as opaque RGBA.</summary>

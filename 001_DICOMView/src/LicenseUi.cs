@@ -8,7 +8,7 @@ namespace DICOMView;
 internal static class LicenseUi
 {
     /// <summary>The file of the licence agreement, shipped beside the program.</summary>
-    public const string AgreementFileName = "LicenseAgreement.txt";
+    private const string AgreementFileName = "LicenseAgreement.txt";
 
     /// <summary>The application icon as a bitmap.</summary>
     public static Bitmap AppIcon => new(AssetLoader.Open(new Uri("avares://DICOMView/Assets/DICOMView.ico")));
