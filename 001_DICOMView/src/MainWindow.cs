@@ -377,6 +377,10 @@ internal sealed class MainWindow : Window
             Content = Ui.Icon("IconPresets", 18),
         };
         var flyout = new MenuFlyout();
+        // The presenter, made on the first open, keeps the list that Items holds then, and an
+        // empty Items makes its list only when first changed; Clear makes it now, so the entries
+        // added in Opening go into the list the presenter shows.
+        flyout.Items.Clear();
         // Presets depend on the current image (stored windows, CT, colour), so the list is rebuilt
         // each time the flyout opens.
         flyout.Opening += (_, _) =>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
@@ -81,13 +82,7 @@ internal sealed class SidebarView : DockPanel
         Children.Add(new Panel { Children = { _list, _empty } });
 
         library.PropertyChanged += (_, _) => UpdateState();
-        // Reselects after each collection change, because replacing or reordering items can drop
-        // the ListBox selection even though the model's id is unchanged.
-        library.SidebarItems.CollectionChanged += (_, _) =>
-        {
-            UpdateState();
-            SyncSelection();
-        };
+        library.SidebarItems.CollectionChanged += OnItemsChanged;
         model.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(AppModel.SelectedSeriesId)) SyncSelection();
@@ -97,6 +92,16 @@ internal sealed class SidebarView : DockPanel
             if (e.PropertyName == nameof(ViewerState.HidePatientInfo)) RefreshTemplates();
         };
         UpdateState();
+    }
+
+    /// <summary>
+    /// Reselects after each collection change, because replacing or reordering items can drop
+    /// the ListBox selection even though the model's id is unchanged.
+    /// </summary>
+    private void OnItemsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        UpdateState();
+        SyncSelection();
     }
 
     private void UpdateState()
@@ -130,6 +135,10 @@ internal sealed class SidebarView : DockPanel
         // StudyHeader again so the patient name follows HidePatientInfo.
         _list.ItemsSource = null;
         _list.ItemsSource = _model.Library.SidebarItems;
+        // The list subscribes to the collection anew, so this view's handler is moved after it:
+        // the list must drop the removed rows' selection before SyncSelection writes SelectedItem.
+        _model.Library.SidebarItems.CollectionChanged -= OnItemsChanged;
+        _model.Library.SidebarItems.CollectionChanged += OnItemsChanged;
         // Resetting the source clears the selection, so it is restored from the model.
         SyncSelection();
     }

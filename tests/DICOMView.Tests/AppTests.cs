@@ -93,4 +93,24 @@ public class AppTests
         using var bitmap = SKBitmap.Decode(png);
         Assert.Equal((16, 16), (bitmap.Width, bitmap.Height));
     }
+
+    [AvaloniaFact]
+    public void OpeningAfterHidePatientDataWasToggledKeepsTheListOnTheSelectedSeries()
+    {
+        TestApp.StartTrial();
+        var window = new MainWindow();
+        window.Show();
+        TestApp.Open("ct.dcm", "mf.dcm");
+        var viewer = AppModel.Shared.Viewer;
+        viewer.HidePatientInfo = !viewer.HidePatientInfo;
+        viewer.HidePatientInfo = !viewer.HidePatientInfo;
+
+        AppModel.Shared.Open([TestApp.Fixture("ct_rle.dcm")]);
+        TestApp.WaitFor(() => !AppModel.Shared.Library.IsLoading);
+
+        var list = window.GetVisualDescendants().OfType<SidebarView>().Single()
+            .GetVisualDescendants().OfType<ListBox>().Single();
+        Assert.Equal(AppModel.Shared.SelectedSeries, list.SelectedItem);
+        window.Close();
+    }
 }

@@ -142,4 +142,29 @@ public class ViewerViewTests
         Assert.Equal(1, Viewer.FrameIndex);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void PresetsButtonListsTheImagesWindowsAndAppliesOne()
+    {
+        var window = Start("ct.dcm");
+        var button = window.GetVisualDescendants().OfType<DropDownButton>()
+            .Single(b => ToolTip.GetTip(b) is "Window/level presets");
+        Click(window, button);
+
+        var items = ((MenuFlyout)button.Flyout!).Items.OfType<MenuItem>().ToList();
+        Assert.Contains(items, i => i.Header is "Preset 1  (W 400 L 40)");
+        var lung = items.Single(i => i.Header is "Lung  (W 1500 L -600)");
+        Assert.True(lung.IsEffectivelyVisible && lung.Bounds.Width > 100);
+        Click(window, lung);
+
+        Assert.Equal((1500, -600), (Viewer.Window!.Value.Width, Viewer.Window.Value.Center));
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
 }
