@@ -166,10 +166,11 @@ internal sealed class AppModel : Observable
 		return ClipboardImage.Set(Watermark.Stamped(rendered));
 	}
 
-	/// <summary>Exports the series to the folder given, as PNG images.</summary>
-	public async System.Threading.Tasks.Task ExportSeries(string folder)
+	/// <summary>Exports the series to the folder given, as PNG images; false when an image could not be saved.</summary>
+	public async System.Threading.Tasks.Task<bool> ExportSeries(string folder)
 	{
-		if (Viewer.Series is not { } series || Viewer.DisplayParameters is not { } baseParameters) return;
+		if (Viewer.Series is not { } series || Viewer.DisplayParameters is not { } baseParameters) return false;
+		var saved = true;
 		var frames = series.Frames;
 		var baseName = ExportBaseName;
 		// Each frame's own stored window is used only when the window shown is the first stored
@@ -203,13 +204,16 @@ internal sealed class AppModel : Observable
 					if (DicomCore.Renderer.Render(decoded, parameters) is not { } rendered) continue;
 					// Numbers start at 1 and are padded to four digits so the files list in order,
 					// as in "Series 2 0001.png".
-					ImageFiles.Save(Watermark.Stamped(rendered), System.IO.Path.Combine(folder, $"{baseName} {number + 1:0000}.png"));
+					// A frame that cannot be written, as in a full or read-only folder, fails the export.
+					try { ImageFiles.Save(Watermark.Stamped(rendered), System.IO.Path.Combine(folder, $"{baseName} {number + 1:0000}.png")); }
+					catch { saved = false; }
 				}
 				catch { }
 			}
 		});
-		// This runs after all frames are done, even if some of them failed.
-		Platform.ShowInFileManager(folder, isFile: false);
+		// This runs after all frames are done, even if some of them failed to decode.
+		if (saved) Platform.ShowInFileManager(folder, isFile: false);
+		return saved;
 	}
 
 	/// <summary>The shared model.</summary>

@@ -97,7 +97,7 @@ internal sealed class Library : Observable
     {
         if (paths.Count == 0) return;
         RecentItems.Shared.Add(paths);
-        var generation = _generation;
+        var generation = ++_generation;     // a load still running from an earlier open gives up
         IsLoading = true;
         _progress = (0, 0);
         Raise(nameof(LoadingText));
@@ -137,8 +137,9 @@ internal sealed class Library : Observable
         var firstNew = Merge(parsed);
         IsLoading = false;
         // When nothing loaded, the first archive error explains it best; otherwise the message
-        // tells "nothing on disk" apart from "files but no images".
-        if (parsed.Count == 0)
+        // tells "nothing on disk" apart from "files but no images". Files already loaded are
+        // images, so a reopen that brings nothing new is no error.
+        if (parsed.Count == 0 && newFiles.Count == files.Count)
         {
             LastErrorMessage = errors.Count > 0
                 ? errors[0]

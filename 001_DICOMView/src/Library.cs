@@ -182,10 +182,11 @@ internal sealed class Series : Observable
 		// Orders the slices: by the instance number, then along the slice normal, then by file name.
 		Items.Sort((a, b) =>
 		{
-			// Each key applies only when both items have it and the values differ; otherwise the
-			// next key decides, and the file name breaks the final tie.
-			if (a.InstanceNumber is int na && b.InstanceNumber is int nb && na != nb) return na.CompareTo(nb);
-			if (a.SortPosition is double pa && b.SortPosition is double pb && pa != pb) return pa.CompareTo(pb);
+			// Each key applies when the values differ, an item without it coming first; otherwise
+			// the next key decides, and the file name breaks the final tie. Missing keys take part,
+			// so the order stays consistent when only some items have them.
+			if (Nullable.Compare(a.InstanceNumber, b.InstanceNumber) is int n and not 0) return n;
+			if (Nullable.Compare(a.SortPosition, b.SortPosition) is int p and not 0) return p;
 			return NaturalComparer.Instance.Compare(System.IO.Path.GetFileName(a.Path), System.IO.Path.GetFileName(b.Path));
 		});
 		// Frames and the count are rebuilt from the sorted items every time, so they always follow

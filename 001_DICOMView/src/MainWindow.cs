@@ -855,8 +855,8 @@ internal sealed class MainWindow : Window
             AllowMultiple = false,
         };
         var folders = await provider.OpenFolderPickerAsync(options);
-        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path)
-            await _model.ExportSeries(path);
+        if (folders.Count > 0 && folders[0].TryGetLocalPath() is { } path && !await _model.ExportSeries(path))
+            await Dialogs.Message(this, L.T("Export Series as PNG…"), L.T("Unable to save the image."));
     }
 
     private static void Beep()

@@ -191,13 +191,13 @@ internal sealed class SidebarView : DockPanel
         SetImage();
 
         var count = new TextBlock { Text = series.CountText, FontSize = 11, Opacity = 0.65, VerticalAlignment = VerticalAlignment.Center };
-        // The handler captures this row's controls and stays attached to the series. Rows created
-        // by a template refresh add further handlers to the same series.
-        series.PropertyChanged += (_, e) =>
+        // The handler captures this row's controls, so it is attached to the series only while
+        // the row is shown; rows dropped by a template refresh are then let go.
+        void OnSeriesChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(Series.Thumbnail)) SetImage();
             if (e.PropertyName == nameof(Series.CountText)) count.Text = series.CountText;
-        };
+        }
 
         var thumb = new Border
         {
@@ -205,6 +205,14 @@ internal sealed class SidebarView : DockPanel
             CornerRadius = new CornerRadius(4), ClipToBounds = true,
             Child = new Panel { Children = { image, spinner } }
         };
+        // A row shown again first catches up on what changed while it was away.
+        thumb.AttachedToVisualTree += (_, _) =>
+        {
+            series.PropertyChanged += OnSeriesChanged;
+            SetImage();
+            count.Text = series.CountText;
+        };
+        thumb.DetachedFromVisualTree += (_, _) => series.PropertyChanged -= OnSeriesChanged;
         var modalityChip = new Border
         {
             Background = new SolidColorBrush(Color.FromArgb(40, 128, 128, 128), 1),

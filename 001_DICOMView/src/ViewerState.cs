@@ -260,6 +260,9 @@ namespace DICOMView
 				// start a load; with no series there is nothing to load.
 				_frameIndex = 0;
 				Raise(nameof(FrameIndex));
+				// A decode still running for the previous series finds a newer id and is dropped.
+				_requestId++;
+				IsDecoding = false;
 				Rendered = null;
 				DecodedFrame = null;
 				CurrentImage = null;

@@ -113,4 +113,66 @@ public class AppTests
         Assert.Equal(AppModel.Shared.SelectedSeries, list.SelectedItem);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public void ReopeningLoadedFilesIsNoErrorAndANewerOpenReplacesOneStillLoading()
+    {
+        TestApp.StartTrial();
+        TestApp.Open("ct.dcm");
+        var library = AppModel.Shared.Library;
+        var errors = 0;
+        void Count() => errors++;
+        library.ErrorOccurred += Count;
+        AppModel.Shared.Open([TestApp.Fixture("ct.dcm")]);
+        TestApp.WaitFor(() => !library.IsLoading);
+        library.ErrorOccurred -= Count;
+        Assert.Equal(0, errors);
+
+        AppModel.Shared.ClearAll();
+        AppModel.Shared.Open([TestApp.Fixture("ct.dcm")]);
+        AppModel.Shared.Open([TestApp.Fixture("mf.dcm")]);
+        TestApp.WaitFor(() => !library.IsLoading);
+        TestApp.Settle();
+        Assert.Equal("MR", Assert.Single(library.AllSeries).Modality);
+    }
+
+    [Fact]
+    public void SlicesSortTheSameWhateverOrderTheyArriveIn()
+    {
+        // Two images with instance numbers and one without, whose file name falls between them.
+        static ImageItem Item(string name, int? instance)
+        {
+            var data = new List<byte>("DICM"u8.ToArray());
+            if (instance is int n)
+            {
+                var value = System.Text.Encoding.ASCII.GetBytes($"{n} ");
+                data.AddRange([0x20, 0x00, 0x13, 0x00, (byte)'I', (byte)'S', (byte)value.Length, 0]);
+                data.AddRange(value);
+            }
+            return new ImageItem(name, new DicomCore.DicomFile(data.ToArray()));
+        }
+        var items = new[] { Item("z.dcm", 1), Item("m.dcm", null), Item("a.dcm", 2) };
+        var orders = new[] { new[] { 0, 1, 2 }, [1, 2, 0], [2, 0, 1], [2, 1, 0] }.Select(order =>
+        {
+            var series = new Series("s", "st", items[order[0]]);
+            series.Add(order.Select(i => items[i]));
+            return string.Join(" ", series.Items.Select(i => i.Path));
+        });
+        Assert.Single(orders.Distinct());
+    }
+
+    [AvaloniaFact]
+    public void ClosingASeriesWhileItsFrameDecodesLeavesTheViewerEmpty()
+    {
+        TestApp.StartTrial();
+        TestApp.Open("ct.dcm");
+        var viewer = AppModel.Shared.Viewer;
+        var series = viewer.Series;
+        viewer.Show(null!);
+        viewer.Show(series);
+        viewer.Show(null!);
+        TestApp.Settle();
+        Assert.Null(viewer.Rendered);
+        Assert.False(viewer.IsDecoding);
+    }
 }

@@ -63,6 +63,16 @@ public static class TestApp
         Assert.True(condition());
     }
 
+    /// <summary>Runs the UI thread's jobs for half a second, so background work that finishes late has posted back.</summary>
+    public static void Settle()
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
+        }
+    }
+
     /// <summary>The fixtures folder, copied beside the test assembly.</summary>
     public static string Fixture(string name) => Path.Combine(AppContext.BaseDirectory, "fixtures", name);
 }
