@@ -72,6 +72,8 @@ namespace DicomCore
                     case 0xDA:
                         {
                             if (frame == null) throw DicomException.DecodeFailed("SOS before SOF");
+                            // The segment must hold Ns, a pair per component, NEAR, ILV and Al/Ah: Ls = 6 + 2 * Ns.
+                            if (length < 6 || length < 6 + data[payload] * 2) throw DicomException.DecodeFailed("Invalid JPEG-LS scan header");
                             int ns = data[payload];
                             var compIdx = new int[ns];
                             for (int k = 0; k < ns; k++)

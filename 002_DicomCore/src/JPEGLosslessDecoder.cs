@@ -59,6 +59,8 @@ namespace DicomCore
                     case 0xDA: // SOS
                         {
                             if (frame == null) throw DicomException.DecodeFailed("SOS before SOF");
+                            // The segment must hold Ns, a pair per component, Ss, Se and Ah/Al: Ls = 6 + 2 * Ns.
+                            if (length < 6 || length < 6 + data[payload] * 2) throw DicomException.DecodeFailed("Invalid JPEG scan header");
                             int ns = data[payload];
                             var comps = new (int comp, int td)[ns];
                             for (int k = 0; k < ns; k++)

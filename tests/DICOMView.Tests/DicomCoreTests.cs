@@ -148,6 +148,21 @@ public class DicomCoreTests
         }
     }
 
+    /// <summary>
+    /// A scan header whose length holds only its component count is refused, not read on into the
+    /// data after it. The frame is 1x1 at 8 bits with component 1; the lossless one adds a Huffman
+    /// table of a single code for difference 0.
+    /// </summary>
+    [Fact]
+    public void ScanHeaderShorterThanItsComponentsFailsToDecode()
+    {
+        byte[] frame = [0x00, 0x0B, 0x08, 0x00, 0x01, 0x00, 0x01, 0x01, 0x01, 0x11, 0x00];
+        byte[] table = [0xFF, 0xC4, 0x00, 0x14, 0x00, 0x01, .. new byte[16]];
+        byte[] scan = [0xFF, 0xDA, 0x00, 0x03, 0x01, 0x01, 0x00, 0x00, 0x00, 0x00, 0x00, 0xFF, 0xD9];
+        Assert.Equal(DicomErrorKind.DecodeFailed, Assert.Throws<DicomException>(() => JPEGLSDecoder.Decode([0xFF, 0xD8, 0xFF, 0xF7, .. frame, .. scan])).Kind);
+        Assert.Equal(DicomErrorKind.DecodeFailed, Assert.Throws<DicomException>(() => JPEGLosslessDecoder.Decode([0xFF, 0xD8, 0xFF, 0xC3, .. frame, .. table, .. scan])).Kind);
+    }
+
     [Fact]
     public void DeflatedDataThatDoesNotInflateIsMalformed()
     {
