@@ -160,16 +160,19 @@ internal static class PixelConverter
             if (bpsPerSample != 1) throw DicomException.UnsupportedPixelFormat("16 bit YBR 422");
             var rgb = new byte[checked(total * 3)];
             int srcOff = 0;
+            // Partial range (Y 16 to 235, Cb and Cr 16 to 240) takes the partial-range matrix, as
+            // YBR_PARTIAL_420 does below.
+            Action<byte, byte, byte, byte[], int> toRgb = photometric == "YBR_PARTIAL_422" ? ColorSpace.YbrPartialToRGB : ColorSpace.YbrToRGB;
             // YBR 422 packs two pixels as Y0 Y1 Cb Cr in four bytes, sharing one chroma pair. The
             // loop stops early when fewer than four bytes remain, leaving the rest of the frame
             // black.
             for (int p = 0; p < total && srcOff + 3 < bytes.Length; p += 2, srcOff += 4)
             {
                 byte y0 = bytes[srcOff], y1 = bytes[srcOff + 1], cb = bytes[srcOff + 2], cr = bytes[srcOff + 3];
-                ColorSpace.YbrToRGB(y0, cb, cr, rgb, p * 3);
+                toRgb(y0, cb, cr, rgb, p * 3);
                 // An odd pixel count leaves the last pair half-used, so the second Y is written
                 // only when that pixel exists.
-                if (p + 1 < total) ColorSpace.YbrToRGB(y1, cb, cr, rgb, (p + 1) * 3);
+                if (p + 1 < total) toRgb(y1, cb, cr, rgb, (p + 1) * 3);
             }
             return new DecodedFrame(desc.Columns, desc.Rows, rgb);
         }
@@ -385,6 +388,16 @@ internal static class ColorSpace
     {
         for (int i = 0; i + 2 < rgb.Length; i += 3)
             YbrToRGB(rgb[i], rgb[i + 1], rgb[i + 2], rgb, i);
+    }
+
+    /// <summary>One partial-range pixel, with the matrix of <see cref="YbrPartialToRGBInPlace"/>.</summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal static void YbrPartialToRGB(byte y, byte cb, byte cr, byte[] output, int i)
+    {
+        double Y = 1.1644 * (y - 16), Cb = cb - 128, Cr = cr - 128;
+        output[i] = SwiftShift.ClampRoundU8(Y + 1.596 * Cr);
+        output[i + 1] = SwiftShift.ClampRoundU8(Y - 0.3918 * Cb - 0.813 * Cr);
+        output[i + 2] = SwiftShift.ClampRoundU8(Y + 2.0172 * Cb);
     }
 
     internal static void YbrPartialToRGBInPlace(byte[] rgb)

@@ -87,6 +87,14 @@ public class DicomCoreTests
         }
     }
 
+    /// <summary>Partial-range YBR 422 puts black at Y 16 and white at Y 235 (BT.601), with no colour at Cb = Cr = 128.</summary>
+    [Fact]
+    public void PartialRangeYbr422MapsLumaToTheFullRange()
+    {
+        var desc = new PixelDescriptor { Rows = 1, Columns = 2, SamplesPerPixel = 3, BitsAllocated = 8, BitsStored = 8, HighBit = 7, Photometric = "YBR_PARTIAL_422" };
+        Assert.Equal([0, 0, 0, 255, 255, 255], PixelConverter.Convert(new byte[] { 16, 235, 128, 128 }, desc, true, 0).Rgb);
+    }
+
     /// <summary>
     /// CT at W 400 L 40 (slope 1, intercept −1024): air and the −1000 HU border black, the 1000 HU
     /// disc white, the ramp between (80 HU at (10, 32) gives 153, 236 HU gives 253, 240 HU is past
