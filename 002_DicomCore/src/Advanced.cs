@@ -333,7 +333,13 @@ internal static class PixelConverter
             {
                 var rgb = new byte[checked(total * 3)];
                 int n = Math.Min(total, samples.Length);
-                for (int i = 0; i < n; i++) palette.Lookup(samples[i], rgb, i * 3);
+                for (int i = 0; i < n; i++)
+                {
+                    // Signed samples are sign-extended as below, so a signed palette's First can match.
+                    long v = samples[i] & mask;
+                    if (signed && (v & signBit) != 0) v -= mask + 1;
+                    palette.Lookup(v, rgb, i * 3);
+                }
                 return new DecodedFrame(width, height, rgb);
             }
             var gray = new int[total];
@@ -454,7 +460,9 @@ internal sealed class PaletteLUT
         if (descriptor.Length < 3 || ds[dataTag] is not { Value.IsEmpty: false } element) return null;
         // A descriptor length of 0 means 65536 entries, since a ushort cannot hold that count.
         int length = descriptor[0] == 0 ? 65536 : descriptor[0];
-        int first = descriptor[1];
+        // The first mapped value is US or SS as Pixel Representation says, so signed pixels start
+        // their palette at a signed value.
+        int first = ds.Int(DicomTag.PixelRepresentation) == 1 ? (short)descriptor[1] : descriptor[1];
         int bits = descriptor[2];
         var table = new byte[length];
         var source = element.Value.Span;

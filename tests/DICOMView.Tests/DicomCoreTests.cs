@@ -96,6 +96,28 @@ public class DicomCoreTests
     }
 
     /// <summary>
+    /// With signed pixels the palette's first mapped value is signed too: a 4-entry grey palette
+    /// from −2 maps the stored −2, −1, 0 and 1 to its four entries, native or decoded.
+    /// </summary>
+    [Fact]
+    public void SignedPaletteStartsAtItsNegativeFirstValue()
+    {
+        var ds = new DicomDataset(true, System.Text.Encoding.Latin1);
+        ds.Add(new DicomElement(DicomTag.PixelRepresentation, VR.US, new byte[] { 1, 0 }));
+        foreach (var (descriptor, data) in new[] { (DicomTag.RedPaletteDescriptor, DicomTag.RedPaletteData), (DicomTag.GreenPaletteDescriptor, DicomTag.GreenPaletteData), (DicomTag.BluePaletteDescriptor, DicomTag.BluePaletteData) })
+        {
+            ds.Add(new DicomElement(descriptor, VR.US, new byte[] { 4, 0, 0xFE, 0xFF, 8, 0 }));
+            ds.Add(new DicomElement(data, VR.OW, new byte[] { 10, 20, 30, 40 }));
+        }
+
+        var palette = PaletteLUT.Create(ds);
+        var desc = new PixelDescriptor { Rows = 1, Columns = 4, SamplesPerPixel = 1, BitsAllocated = 8, BitsStored = 8, HighBit = 7, IsSigned = true, Photometric = "PALETTE COLOR" };
+        byte[] expected = [10, 10, 10, 20, 20, 20, 30, 30, 30, 40, 40, 40];
+        Assert.Equal(expected, PixelConverter.Convert(new byte[] { 0xFE, 0xFF, 0, 1 }, desc, true, 0, null, palette).Rgb);
+        Assert.Equal(expected, PixelConverter.FromSamples([0xFE, 0xFF, 0, 1], 4, 1, 1, 8, desc, false, palette).Rgb);
+    }
+
+    /// <summary>
     /// CT at W 400 L 40 (slope 1, intercept −1024): air and the −1000 HU border black, the 1000 HU
     /// disc white, the ramp between (80 HU at (10, 32) gives 153, 236 HU gives 253, 240 HU is past
     /// the window's top). Exactly one of Monochrome1 and Invert mirrors the bytes.
