@@ -42,8 +42,8 @@ internal struct CodeBlockState
         (NeighborStates[k] & 128) == 0 ? 0 : Signs[k] == 0 ? 1 : -1;
 
     /// <summary>
-    /// The table entry packs the context offset from 9 in its upper bits and an XOR bit in bit 0
-    /// that flips the decoded sign.
+    /// The table entry packs the sign context itself (9 to 13) in its upper bits and an XOR bit in
+    /// bit 0 that flips the decoded sign.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private readonly unsafe int DecodeSign(ref MqDecoder mq, int idx, bool lastRow)
