@@ -42,8 +42,9 @@ public static class DicomDictionary
         // Overlay attributes repeat across groups 60xx, but the table only lists them under group
         // 6000. The group is folded onto 6000 and looked up again; for example 6002,3000 resolves
         // through 6000,3000 to OW. Only the group is rewritten; the element must still match a
-        // listed row.
-        if ((tag.Group & 0xFF00) == 0x6000 && Entries.TryGetValue(new DicomTag(0x6000, tag.Element), out var overlay))
+        // listed row. Overlays use the even groups only; an odd 60xx group is private and takes the
+        // private rule below.
+        if ((tag.Group & 0xFF00) == 0x6000 && !tag.IsPrivate && Entries.TryGetValue(new DicomTag(0x6000, tag.Element), out var overlay))
         {
             return overlay.Vr;
         }
