@@ -325,10 +325,11 @@ internal sealed class DicomParser
             else
             {
                 // An UN or unknown element whose value begins with an item tag
-                // is tried as an Implicit VR Little Endian sequence.
+                // is tried as an Implicit VR Little Endian sequence, so the item
+                // tag is read little endian whatever the outer byte order.
                 if ((vr == VR.UN || vr is null) && valueLength >= 8
                     && tag != DicomTag.PixelData
-                    && r.PeekU16(le) == 0xFFFE && r.PeekU16At(2, le) == 0xE000)
+                    && r.PeekU16(true) == 0xFFFE && r.PeekU16At(2, true) == 0xE000)
                 {
                     var nested = r;
                     List<DicomDataset>? items;
