@@ -421,10 +421,11 @@ internal sealed class DicomParser
             {
                 var itemEnd = r.Pos + (long)length;
                 int itemEndInt;
-                // An item longer than its sequence is cut off at the sequence end.
+                // An item longer than its sequence is cut off at the sequence end. Only an item
+                // that runs past the data marks the file truncated; the parse goes on otherwise.
                 if (itemEnd > stopOffset)
                 {
-                    truncated = true;
+                    truncated |= itemEnd > r.Count;
                     itemEndInt = stopOffset;
                 }
                 else
