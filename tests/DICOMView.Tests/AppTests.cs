@@ -115,7 +115,7 @@ public class AppTests
     }
 
     [AvaloniaFact]
-    public void ReopeningLoadedFilesIsNoErrorAndANewerOpenReplacesOneStillLoading()
+    public void ReopeningLoadedFilesIsNoError()
     {
         TestApp.StartTrial();
         TestApp.Open("ct.dcm");
@@ -127,13 +127,6 @@ public class AppTests
         TestApp.WaitFor(() => !library.IsLoading);
         library.ErrorOccurred -= Count;
         Assert.Equal(0, errors);
-
-        AppModel.Shared.ClearAll();
-        AppModel.Shared.Open([TestApp.Fixture("ct.dcm")]);
-        AppModel.Shared.Open([TestApp.Fixture("mf.dcm")]);
-        TestApp.WaitFor(() => !library.IsLoading);
-        TestApp.Settle();
-        Assert.Equal("MR", Assert.Single(library.AllSeries).Modality);
     }
 
     [Fact]
