@@ -396,10 +396,11 @@ internal static class ColorSpace
             YbrToRGB(rgb[i], rgb[i + 1], rgb[i + 2], rgb, i);
     }
 
-    /// <summary>One partial-range pixel, with the matrix of <see cref="YbrPartialToRGBInPlace"/>.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static void YbrPartialToRGB(byte y, byte cb, byte cr, byte[] output, int i)
     {
+        // Partial range puts luma in 16 to 235, so it is rescaled by 255/219 ≈ 1.1644 after
+        // removing the 16 offset.
         double Y = 1.1644 * (y - 16), Cb = cb - 128, Cr = cr - 128;
         output[i] = SwiftShift.ClampRoundU8(Y + 1.596 * Cr);
         output[i + 1] = SwiftShift.ClampRoundU8(Y - 0.3918 * Cb - 0.813 * Cr);
@@ -409,14 +410,7 @@ internal static class ColorSpace
     internal static void YbrPartialToRGBInPlace(byte[] rgb)
     {
         for (int i = 0; i + 2 < rgb.Length; i += 3)
-        {
-            // Partial range puts luma in 16 to 235, so it is rescaled by 255/219 ≈ 1.1644 after
-            // removing the 16 offset.
-            double Y = 1.1644 * (rgb[i] - 16), Cb = rgb[i + 1] - 128, Cr = rgb[i + 2] - 128;
-            rgb[i] = SwiftShift.ClampRoundU8(Y + 1.596 * Cr);
-            rgb[i + 1] = SwiftShift.ClampRoundU8(Y - 0.3918 * Cb - 0.813 * Cr);
-            rgb[i + 2] = SwiftShift.ClampRoundU8(Y + 2.0172 * Cb);
-        }
+            YbrPartialToRGB(rgb[i], rgb[i + 1], rgb[i + 2], rgb, i);
     }
 }
 
