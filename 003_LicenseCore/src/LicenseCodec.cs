@@ -68,7 +68,7 @@ public static class LicenseCodec
         head.Add((byte)days);
         // Takes at most 9 bytes; a shorter Machine yields a shorter head and shifts the fields
         // ParsePayload reads.
-        head.AddRange(l.Machine.Take(9));
+        head.AddRange(l.Machine.Take(MachineCode.IdLength));
         head.Add((byte)nameBytes.Length);
         head.AddRange(nameBytes);
         return head.ToArray();
@@ -216,7 +216,7 @@ public static class LicenseCodec
                "N. di serie:    " + license.SerialString + "\n" +
                $"Valida per:     {aView}\n" +
                "Rilasciata il:  " + license.IssuedString + "\n" +
-               "Rilasciata da:  Sydevio Network - Software Division\n" +
+               "Rilasciata da:  " + Issuer + "\n" +
                "\n" +
                "Codice di licenza:\n" +
                code + "\n" +

@@ -22,7 +22,7 @@ public static class MachineCode
     /// <summary>Macchina da mostrare in applicazione: 9 byte + 1 controllo in Base32, blocchi da 4.</summary>
     public static string Format(byte[] id)
     {
-        var data = id.Take(9).ToArray();
+        var data = id.Take(IdLength).ToArray();
         // The check byte is computed over the 9 bytes and appended, making 10 bytes, i.e. 16
         // symbols in four groups of 4.
         var symbols = LicenseCodec.Base32Encode(data.Append(Checksum(data)).ToArray());
