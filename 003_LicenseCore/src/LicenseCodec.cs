@@ -207,14 +207,14 @@ public static class LicenseCodec
 
     public static string Document(License license, string code)
     {
-        var aView = license.Kind == LicenseKind.Site
+        var validFor = license.Kind == LicenseKind.Site
             ? "tutte le postazioni della sede indicata"
             : license.MachineCode;
         return "=== LICENZA D'USO DICOM VIEW ===\n" +
                "Intestatario:   " + license.Licensee + "\n" +
                "Tipo:           " + license.KindLabel + "\n" +
                "N. di serie:    " + license.SerialString + "\n" +
-               $"Valida per:     {aView}\n" +
+               $"Valida per:     {validFor}\n" +
                "Rilasciata il:  " + license.IssuedString + "\n" +
                "Rilasciata da:  " + Issuer + "\n" +
                "\n" +
