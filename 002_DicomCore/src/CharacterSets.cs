@@ -55,8 +55,8 @@ internal static class CharacterSets
     internal static Encoding EncodingFor(string? value)
     {
         if (value is null) { return Latin1; }
-        var parts = SwiftText.Split(value, '\\', true)
-            .Select(t => SwiftText.Upper(SwiftText.Trim(t, SwiftText.Whitespaces)))
+        var parts = TextHelpers.Split(value, '\\', true)
+            .Select(t => TextHelpers.Upper(TextHelpers.Trim(t, TextHelpers.Whitespaces)))
             .ToArray();
         // Only the first non-empty value is used; for example "\ISO 2022 IR 87" resolves by its
         // second entry because the first is empty.

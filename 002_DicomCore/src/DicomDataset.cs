@@ -69,7 +69,7 @@ public sealed class DicomDataset
         if (element.Vr is VR vr && !vr.IsString)
             return null;
         // A value made only of space or NUL padding trims to nothing and is reported as null.
-        string text = SwiftText.Trim(DecodeText(element.Value.Span, element.Vr), SwiftText.SpaceOrNul);
+        string text = TextHelpers.Trim(DecodeText(element.Value.Span, element.Vr), TextHelpers.SpaceOrNul);
         return text.Length == 0 ? null : text;
     }
 
@@ -79,9 +79,9 @@ public sealed class DicomDataset
         var value = String(tag);
         if (value == null)
             return Array.Empty<string>();
-        var parts = SwiftText.Split(value, '\\', false);
+        var parts = TextHelpers.Split(value, '\\', false);
         for (int i = 0; i < parts.Length; i++)
-            parts[i] = SwiftText.Trim(parts[i], SwiftText.SpaceOrNul);
+            parts[i] = TextHelpers.Trim(parts[i], TextHelpers.SpaceOrNul);
         return parts;
     }
 
@@ -99,7 +99,7 @@ public sealed class DicomDataset
             return BinaryNumbers(element);
 
         // Text numbers (e.g. DS and IS): every backslash-separated token that parses as a number.
-        return Strings(tag).Select(SwiftText.ParseDouble).Where(new Func<double?, bool>(d => d.HasValue)).Select(new Func<double?, double>(d => d!.Value)).ToArray();
+        return Strings(tag).Select(TextHelpers.ParseDouble).Where(new Func<double?, bool>(d => d.HasValue)).Select(new Func<double?, double>(d => d!.Value)).ToArray();
     }
 
     // First value of a multi-valued number.
@@ -114,7 +114,7 @@ public sealed class DicomDataset
     {
         double? value = this.Double(tag);
         // The 1e15 bound keeps the rounded value well inside the long range before the cast.
-        return value == null || !double.IsFinite(value.Value) || Math.Abs(value.Value) >= 1e15 ? null : (long) SwiftText.Round(value.Value);
+        return value == null || !double.IsFinite(value.Value) || Math.Abs(value.Value) >= 1e15 ? null : (long) TextHelpers.Round(value.Value);
     }
 
     /// <summary>
@@ -184,8 +184,8 @@ public sealed class DicomDataset
         Encoding encoding = (vr is not VR v || v.UsesCharacterSet) ? Encoding : CharacterSets.Latin1;
         // A failed decode falls through to UTF-8 and then to Latin-1. Latin-1 maps every byte, so
         // the chain always yields a string.
-        return SwiftText.Decode(data, encoding)
-            ?? SwiftText.Decode(data, CharacterSets.Utf8)
+        return TextHelpers.Decode(data, encoding)
+            ?? TextHelpers.Decode(data, CharacterSets.Utf8)
             ?? CharacterSets.Latin1.GetString(data);
     }
 
@@ -220,7 +220,7 @@ public sealed class DicomDataset
         string result;
         if (el.Vr is VR vr && vr.IsString)
         {
-            result = SwiftText.Trim(DecodeText(el.Value.Span, vr), SwiftText.SpaceOrNul);
+            result = TextHelpers.Trim(DecodeText(el.Value.Span, vr), TextHelpers.SpaceOrNul);
             if (vr == VR.PN)
                 result = DicomFormat.PersonName(result);
         }
@@ -245,7 +245,7 @@ public sealed class DicomDataset
         }
         else if (el.Vr is null && LooksLikeText(el.Value.Span))
         {
-            result = SwiftText.Trim(DecodeText(el.Value.Span, null), SwiftText.SpaceOrNul);
+            result = TextHelpers.Trim(DecodeText(el.Value.Span, null), TextHelpers.SpaceOrNul);
         }
         else if (el.Value.Length <= 16)
         {
@@ -258,8 +258,8 @@ public sealed class DicomDataset
         }
 
         // The limit applies to the formatted text; an ellipsis marks the cut.
-        if (SwiftText.Count(result) > maxLength)
-            result = SwiftText.Prefix(result, maxLength) + "…";
+        if (TextHelpers.Count(result) > maxLength)
+            result = TextHelpers.Prefix(result, maxLength) + "…";
         return result;
     }
 }
@@ -312,13 +312,13 @@ public static class DicomFormat
     public static string PersonName(string raw)
     {
         // Only the first component group (before any '=') is used; later groups are ignored.
-        string first_group = SwiftText.Split(raw, '=', false)[0];
-        string[] components = SwiftText.Split(first_group, '^', false);
+        string first_group = TextHelpers.Split(raw, '=', false)[0];
+        string[] components = TextHelpers.Split(first_group, '^', false);
         for (int i = 0; i < components.Length; i++)
-            components[i] = SwiftText.Trim(components[i], SwiftText.Whitespaces);
+            components[i] = TextHelpers.Trim(components[i], TextHelpers.Whitespaces);
         // A name with no caret is returned whole, trimmed.
         if (components.Length <= 1)
-            return SwiftText.Trim(first_group, SwiftText.Whitespaces);
+            return TextHelpers.Trim(first_group, TextHelpers.Whitespaces);
         string last = components[0];
         string firstName = string.Join(" ", components.Skip(1).Where(c => c.Length > 0));
         // With an empty family name, only the remaining components are shown, without a comma.
@@ -333,12 +333,12 @@ public static class DicomFormat
         if (raw == null)
             return null;
 
-        raw = SwiftText.Trim(raw, SwiftText.Whitespaces);
+        raw = TextHelpers.Trim(raw, TextHelpers.Whitespaces);
         if (raw.Length == 0)
             return null;
 
         // Keep the digits and use the first 8; with fewer the value is shown unformatted.
-        string digits = new string(raw.Where(SwiftText.IsNumber).ToArray());
+        string digits = new string(raw.Where(TextHelpers.IsNumber).ToArray());
         if (digits.Length < 8)
             return raw;
 
@@ -388,13 +388,13 @@ public static class DicomFormat
         if (raw == null)
             return null;
 
-        raw = SwiftText.Trim(raw, SwiftText.Whitespaces);
+        raw = TextHelpers.Trim(raw, TextHelpers.Whitespaces);
         if (raw.Length == 0)
             return null;
 
         // Everything from the first '.' on is the fraction and is dropped.
-        string baseText = SwiftText.Split(raw, '.', true) is string[] halves && halves.Length > 0 ? halves[0] : raw;
-        string digits = new string(baseText.Where(SwiftText.IsNumber).ToArray());
+        string baseText = TextHelpers.Split(raw, '.', true) is string[] halves && halves.Length > 0 ? halves[0] : raw;
+        string digits = new string(baseText.Where(TextHelpers.IsNumber).ToArray());
         // Colon-separated input is returned as it was given, without its fraction, and is not
         // re-split.
         if (raw.Contains(':'))
@@ -413,7 +413,7 @@ public static class DicomFormat
 
     // Integral values below 1e15 are written without fraction or exponent; all others in the
     // general format.
-    public static string Number(double v) => SwiftText.Round(v) == v && Math.Abs(v) < 1e15
+    public static string Number(double v) => TextHelpers.Round(v) == v && Math.Abs(v) < 1e15
         ? ((long) v).ToString(CultureInfo.InvariantCulture)
-        : SwiftText.FormatG(v);
+        : TextHelpers.FormatG(v);
 }

@@ -346,7 +346,7 @@ public sealed class DicomImage
     }
 
     /// <summary>VOI LUT function tag (top level).</summary>
-    public string VoiFunction => SwiftText.Upper(Dataset.String(DicomTag.VoiLUTFunction) ?? "LINEAR");
+    public string VoiFunction => TextHelpers.Upper(Dataset.String(DicomTag.VoiLUTFunction) ?? "LINEAR");
 
     /// <summary>Pixel spacing in mm: row and column.</summary>
     public (double Row, double Column)? PixelSpacing(int frame = 0)

@@ -35,8 +35,8 @@ public struct PixelDescriptor
         // BitsStored - 1.
         if (HighBit < BitsStored - 1 || HighBit >= BitsAllocated) HighBit = BitsStored - 1;
         IsSigned = ds.Int(DicomTag.PixelRepresentation) == 1;
-        Photometric = SwiftText.Trim(SwiftText.Upper(ds.String(DicomTag.PhotometricInterpretation) ?? (SamplesPerPixel == 3 ? "RGB" : "MONOCHROME2")),
-            SwiftText.Whitespaces);
+        Photometric = TextHelpers.Trim(TextHelpers.Upper(ds.String(DicomTag.PhotometricInterpretation) ?? (SamplesPerPixel == 3 ? "RGB" : "MONOCHROME2")),
+            TextHelpers.Whitespaces);
         PlanarConfiguration = Clamp(ds.Int(DicomTag.PlanarConfiguration) ?? 0);
         NumberOfFrames = Clamp(Math.Max(1, ds.Int(DicomTag.NumberOfFrames) ?? 1));
     }

@@ -50,7 +50,7 @@ public sealed class TransferSyntax : IEquatable<TransferSyntax>
     // Initializes a TransferSyntax with the reported raw UID, trimmed of space and NUL padding.
     public TransferSyntax(string rawUID)
     {
-        string uid = SwiftText.Trim(rawUID, SwiftText.SpaceOrNul);
+        string uid = TextHelpers.Trim(rawUID, TextHelpers.SpaceOrNul);
         Uid = uid;
 
         // Any UID other than Implicit VR Little Endian, even an unknown one, is treated as

@@ -8,7 +8,7 @@ namespace DicomCore;
 
 /// C# equivalents of the Foundation string and number semantics that the
 /// parsers rely on.
-internal static class SwiftText
+internal static class TextHelpers
 {
     /// Space or NUL, the padding of string values.
     internal static readonly Func<char, bool> SpaceOrNul = c => c is ' ' or '\0';
