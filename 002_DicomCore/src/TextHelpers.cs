@@ -6,8 +6,8 @@ using System.Text;
 
 namespace DicomCore;
 
-/// C# equivalents of the Foundation string and number semantics that the
-/// parsers rely on.
+/// String and number helpers that the parsers rely on: trimming, splitting, counting
+/// text elements, number parsing and `%g` formatting.
 internal static class TextHelpers
 {
     /// Space or NUL, the padding of string values.
@@ -326,7 +326,7 @@ internal static class TextHelpers
         return s.EndsWith('.') ? s[..^1] : s;
     }
 
-    /// Swift `.rounded(.toNearestOrAwayFromZero)`.
+    /// Rounds to the nearest integer, halves away from zero.
     internal static double Round(double v) => Math.Round(v, MidpointRounding.AwayFromZero);
 
     /// Decodes `data` with `enc`, skipping a UTF-8 byte order mark; null when
