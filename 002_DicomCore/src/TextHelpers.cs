@@ -80,7 +80,7 @@ internal static class TextHelpers
     {
         int nul = s.IndexOf('\0');
         // This compares against −1, i.e. a NUL was found; text after the first NUL is ignored.
-        if ((uint)nul != unchecked((uint)(-1)))
+        if (nul != -1)
         {
             s = s[..nul];
         }
