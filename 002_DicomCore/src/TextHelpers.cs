@@ -43,19 +43,19 @@ internal static class TextHelpers
     /// returns use the UTF-16 length; all others count text elements.
     internal static int Count(string s)
     {
-        bool nonPrintableASCII = true;
+        bool plainASCII = true;
         foreach (char c in s)
         {
             // DEL, characters beyond ASCII and CR (whose CR-LF pair counts as a single element)
             // need grapheme counting; any other control character below DEL still counts as one.
             if (c >= 0x7f || c == '\r')
             {
-                nonPrintableASCII = false;
+                plainASCII = false;
                 break;
             }
         }
 
-        return nonPrintableASCII ? s.Length : new StringInfo(s).LengthInTextElements;
+        return plainASCII ? s.Length : new StringInfo(s).LengthInTextElements;
     }
 
     /// The first `n` user-perceived characters, or the whole string if it is shorter.
