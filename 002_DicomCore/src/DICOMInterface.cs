@@ -82,24 +82,24 @@ public static class Renderer
         // max are taken afterwards.
         double low = frame.MinValue * slope + intercept;
         double high = frame.MaxValue * slope + intercept;
-        double min = SwiftMin(low, high);
-        double max = SwiftMax(low, high);
+        double min = Min(low, high);
+        double max = Max(low, high);
 
         // The +1 makes the linear VOI cover min through max exactly; e.g. stored 0...4095 with
         // slope 1 gives center 2048, width 4096. Width is held at 1 or more for a flat frame.
-        return new WindowLevel((min + max + 1) / 2, SwiftMax(max - min + 1, 1), "Full range");
+        return new WindowLevel((min + max + 1) / 2, Max(max - min + 1, 1), "Full range");
     }
 
     /// <summary>
     /// A NaN in x is returned as is, while a NaN in y yields x, so the order of the arguments
     /// matters.
     /// </summary>
-    private static double SwiftMin(double x, double y) => y < x ? y : x;
+    private static double Min(double x, double y) => y < x ? y : x;
 
     /// <summary>
     /// Returns y on ties, so of two equal zeros the second one wins.
     /// </summary>
-    private static double SwiftMax(double x, double y) => y >= x ? y : x;
+    private static double Max(double x, double y) => y >= x ? y : x;
 
     /// The nominal window/level for color images — the center of the 8-bit
     /// range, which makes the color VOI mapping an identity (values pass
@@ -146,7 +146,7 @@ public static class Renderer
     {
         double c = p.Window.Center;
         // A width below 1 acts as 1, which also guards the divisions below against zero.
-        double w = SwiftMax(p.Window.Width, 1);
+        double w = Max(p.Window.Width, 1);
         double y;
         switch (p.VoiFunction)
         {
@@ -190,13 +190,13 @@ public static class Renderer
 
     /// Round half away from zero, clamp to `0...255`.
     private static byte ToByte(double y) =>
-        (byte)SwiftMin(SwiftMax(Math.Round(y, MidpointRounding.AwayFromZero), 0), 255);
+        (byte)Min(Max(Math.Round(y, MidpointRounding.AwayFromZero), 0), 255);
 
     /// Color VOI lookup table.
     private static byte[] ColorLUT(DisplayParameters p)
     {
         double c = p.Window.Center;
-        double w = SwiftMax(p.Window.Width, 1);
+        double w = Max(p.Window.Width, 1);
         var lut = new byte[256];
         for (int i = 0; i < 256; i++)
         {
