@@ -99,7 +99,7 @@ public sealed class DicomDataset
             return BinaryNumbers(element);
 
         // Text numbers (e.g. DS and IS): every backslash-separated token that parses as a number.
-        return Strings(tag).Select(TextHelpers.ParseDouble).Where(new Func<double?, bool>(d => d.HasValue)).Select(new Func<double?, double>(d => d!.Value)).ToArray();
+        return Strings(tag).Select(TextHelpers.ParseDouble).Where(d => d.HasValue).Select(d => d!.Value).ToArray();
     }
 
     // First value of a multi-valued number.
