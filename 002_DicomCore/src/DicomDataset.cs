@@ -312,13 +312,13 @@ public static class DicomFormat
     public static string PersonName(string raw)
     {
         // Only the first component group (before any '=') is used; later groups are ignored.
-        string first_group = TextHelpers.Split(raw, '=', false)[0];
-        string[] components = TextHelpers.Split(first_group, '^', false);
+        string firstGroup = TextHelpers.Split(raw, '=', false)[0];
+        string[] components = TextHelpers.Split(firstGroup, '^', false);
         for (int i = 0; i < components.Length; i++)
             components[i] = TextHelpers.Trim(components[i], TextHelpers.Whitespaces);
         // A name with no caret is returned whole, trimmed.
         if (components.Length <= 1)
-            return TextHelpers.Trim(first_group, TextHelpers.Whitespaces);
+            return TextHelpers.Trim(firstGroup, TextHelpers.Whitespaces);
         string last = components[0];
         string firstName = string.Join(" ", components.Skip(1).Where(c => c.Length > 0));
         // With an empty family name, only the remaining components are shown, without a comma.
