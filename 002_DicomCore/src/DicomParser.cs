@@ -130,12 +130,11 @@ internal sealed class DicomParser
         var r = new ByteReader(data);
         // The first tag's group must be one of the low groups that usually open a dataset.
         var g = r.PeekU16(true);
-        // Despite its name, this reads the element number of the first tag.
-        var vr = r.PeekU16At(2, true);
+        var element = r.PeekU16At(2, true);
         if ((g != 0x0008) && (g != 0x0002) && (g != 0x0010) && (g != 0x0018) && (g != 0x0020))
         { return false; }
         // The element number of the first tag must be small.
-        if (vr >= 0x200) return false;
+        if (element >= 0x200) return false;
         // In ImplicitVR-LE the bytes at 4...7 are a 32-bit length; check whether
         // it is smaller than the file length (or undefined).
         if (IsVRLetters(r.PeekByte(4), r.PeekByte(5)))
