@@ -146,7 +146,7 @@ internal sealed class DicomParser
             r.Pos = 4;
             var len = r.PeekU32(true);
             // 0xFFFFFFFF is the undefined-length marker and is accepted as well.
-            return len < (uint)data.Length || len == 0xFFFFFFFF;
+            return len < (uint)data.Length || len == DicomTag.UndefinedLength;
         }
     }
 
