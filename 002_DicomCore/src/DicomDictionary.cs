@@ -4,7 +4,7 @@ using System.Collections.Frozen;
 using System.Globalization;
 
 /// <summary>
-/// Taggenaam- en VR-opzoektabel voor de meest gangbare tags.
+/// Tag name and VR lookup table for the most common tags.
 /// </summary>
 public static class DicomDictionary
 {

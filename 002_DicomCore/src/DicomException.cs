@@ -1,6 +1,6 @@
 namespace DicomCore;
 
-/// <summary>DICOM-fout (parsen, ontbrekende pixeldata, niet te decoderen beeld).</summary>
+/// <summary>A DICOM error (parsing, missing pixel data, an image that cannot be decoded).</summary>
 public sealed class DicomException : Exception
 {
     /// <summary>

@@ -2,7 +2,7 @@ namespace DicomCore;
 
 
 /// <summary>
-/// Een geparsed DICOM-bestand.
+/// A parsed DICOM file.
 /// </summary>
 public sealed class DicomFile
 {
@@ -16,7 +16,7 @@ public sealed class DicomFile
 
     public bool IsTruncated { get; }
 
-    /// <summary>Laadt en parseert <paramref name="path"/>.</summary>
+    /// <summary>Loads and parses <paramref name="path"/>.</summary>
     public static DicomFile Open(string path) => new(File.ReadAllBytes(path), path);
 
     /// <summary>
@@ -33,7 +33,7 @@ public sealed class DicomFile
         IsTruncated = result.Truncated;
     }
 
-    /// <summary>Het SOP Class UID uit de dataset of, anders, uit de meta-informatie.</summary>
+    /// <summary>The SOP Class UID from the dataset or, failing that, from the meta information.</summary>
     public string? SopClassUID => Dataset.String(DicomTag.SopClassUID) ?? Meta.String(DicomTag.MediaStorageSOPClassUID);
 
     /// <summary>
