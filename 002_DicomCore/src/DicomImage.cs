@@ -204,7 +204,7 @@ public sealed class DicomImage
         {
             // The offset is half the sample range: at 12-bit precision the bias is 2048, so a
             // stored 0 comes back as -2048.
-            int bias = (int)SwiftShift.ShlI64(1, image.Precision - 1);
+            int bias = (int)SaturatingMath.ShlI64(1, image.Precision - 1);
             var s = (int[])image.Samples.Clone();
             for (int i = 0; i < s.Length; i++) s[i] -= bias;
             // Precision is reported as 32 because the shifted samples no longer fit the unsigned

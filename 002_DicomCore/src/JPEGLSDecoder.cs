@@ -170,7 +170,7 @@ namespace DicomCore
             private static int Log2Ceil(long v)
             {
                 int r = 0;
-                while (SwiftShift.ShlI64(1L, r) < v) r++;
+                while (SaturatingMath.ShlI64(1L, r) < v) r++;
                 return r;
             }
 

@@ -96,7 +96,7 @@ namespace DicomCore
                     if (comps.Length > 1) throw DicomException.DecodeFailed("Subsampled lossless JPEG not supported");
 
             var reader = new JPEGBitReader(data, dataCount, start);
-            int initial = (int)SwiftShift.ShlI64(1L, Math.Max(0, f.Precision - pt - 1));
+            int initial = (int)SaturatingMath.ShlI64(1L, Math.Max(0, f.Precision - pt - 1));
             int restartCount = 0;
             bool first = true, firstInRow = true;
 

@@ -58,7 +58,7 @@ public sealed class DecodedFrame
     }
 }
 
-internal static class SwiftShift
+internal static class SaturatingMath
 {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static uint ShrU32(uint v, long n)
@@ -190,7 +190,7 @@ internal static class PixelConverter
             ulong mask = bits >= 32 ? 0xFFFFFFFFUL : (1UL << bits) - 1;
             // ShlU64 yields 0 for widths past 64, so an oversized bit count leaves the sign bit
             // clear and no value is negated.
-            ulong signBit = SwiftShift.ShlU64(1, bits - 1);
+            ulong signBit = SaturatingMath.ShlU64(1, bits - 1);
             bool signed = desc.IsSigned;
 
             if (palette != null && photometric == "PALETTE COLOR")
@@ -198,7 +198,7 @@ internal static class PixelConverter
                 var rgb = new byte[checked(total * 3)];
                 for (int p = 0; p < total; p++)
                 {
-                    long v = (long)(SwiftShift.ShrU32(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask);
+                    long v = (long)(SaturatingMath.ShrU32(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask);
                     // Sign-extends within the stored width. With bits 12 a masked 0x800 becomes
                     // 2048 − 4096 = −2048 before the palette lookup, so a signed palette's First
                     // can match.
@@ -238,7 +238,7 @@ internal static class PixelConverter
             {
                 for (int p = 0; p < total; p++)
                 {
-                    ulong v = SwiftShift.ShrU64(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask;
+                    ulong v = SaturatingMath.ShrU64(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask;
                     // Values at or above 2^31 cannot fit an int, so unsigned ones saturate at
                     // int.MaxValue instead of wrapping negative.
                     if (signed && (v & signBit) != 0) gray[p] = (int)(v - mask - 1);
@@ -277,7 +277,7 @@ internal static class PixelConverter
                     long idx = planar == 1 ? (long)k * total + p : (long)p * spp + k;
                     // Indices past int range cannot be read through Raw and read as 0. Raw also
                     // returns 0 past the end of the buffer.
-                    uint v = idx > int.MaxValue ? 0 : SwiftShift.ShrU32(Raw(bytes, (int)idx, bpsPerSample, littleEndian), shift8);
+                    uint v = idx > int.MaxValue ? 0 : SaturatingMath.ShrU32(Raw(bytes, (int)idx, bpsPerSample, littleEndian), shift8);
                     rgbOut[p * 3 + k] = (byte)Math.Min(v, 255U);
                 }
         }
@@ -325,10 +325,10 @@ internal static class PixelConverter
             // decides masking and sign.
             int bits = Math.Min(desc.BitsStored, precision);
             bool signed = desc.IsSigned;
-            long mask = bits >= 32 ? unchecked((long)0xFFFFFFFFU) : (SwiftShift.ShlI64(1, bits) - 1);
+            long mask = bits >= 32 ? unchecked((long)0xFFFFFFFFU) : (SaturatingMath.ShlI64(1, bits) - 1);
             // The sign bit position is clamped at zero, so a zero width gives bit 0 and the mask 0
             // keeps every value at 0.
-            long signBit = SwiftShift.ShlI64(1, Math.Max(0, bits - 1));
+            long signBit = SaturatingMath.ShlI64(1, Math.Max(0, bits - 1));
             if (palette != null && desc.IsPalette)
             {
                 var rgb = new byte[checked(total * 3)];
@@ -361,8 +361,8 @@ internal static class PixelConverter
                 long idx = (long)p * components + k;
                 // Arithmetic shift keeps negative samples negative, and ClampU8 then turns them
                 // into 0.
-                int v = idx < samples.Length ? SwiftShift.ShrI32(samples[idx], shift8) : 0;
-                rgbArray[p * 3 + k] = SwiftShift.ClampU8(v);
+                int v = idx < samples.Length ? SaturatingMath.ShrI32(samples[idx], shift8) : 0;
+                rgbArray[p * 3 + k] = SaturatingMath.ClampU8(v);
             }
         if (applyYBR)
         {
@@ -385,9 +385,9 @@ internal static class ColorSpace
         // Chroma is centred on 128, so it is offset to signed before the full-range YCbCr to RGB
         // matrix is applied.
         double Y = y, Cb = cb - 128, Cr = cr - 128;
-        output[i] = SwiftShift.ClampRoundU8(Y + 1.402 * Cr);
-        output[i + 1] = SwiftShift.ClampRoundU8(Y - 0.344136 * Cb - 0.714136 * Cr);
-        output[i + 2] = SwiftShift.ClampRoundU8(Y + 1.772 * Cb);
+        output[i] = SaturatingMath.ClampRoundU8(Y + 1.402 * Cr);
+        output[i + 1] = SaturatingMath.ClampRoundU8(Y - 0.344136 * Cb - 0.714136 * Cr);
+        output[i + 2] = SaturatingMath.ClampRoundU8(Y + 1.772 * Cb);
     }
 
     internal static void YbrFullToRGBInPlace(byte[] rgb)
@@ -402,9 +402,9 @@ internal static class ColorSpace
         // Partial range puts luma in 16 to 235, so it is rescaled by 255/219 ≈ 1.1644 after
         // removing the 16 offset.
         double Y = 1.1644 * (y - 16), Cb = cb - 128, Cr = cr - 128;
-        output[i] = SwiftShift.ClampRoundU8(Y + 1.596 * Cr);
-        output[i + 1] = SwiftShift.ClampRoundU8(Y - 0.3918 * Cb - 0.813 * Cr);
-        output[i + 2] = SwiftShift.ClampRoundU8(Y + 2.0172 * Cb);
+        output[i] = SaturatingMath.ClampRoundU8(Y + 1.596 * Cr);
+        output[i + 1] = SaturatingMath.ClampRoundU8(Y - 0.3918 * Cb - 0.813 * Cr);
+        output[i + 2] = SaturatingMath.ClampRoundU8(Y + 2.0172 * Cb);
     }
 
     internal static void YbrPartialToRGBInPlace(byte[] rgb)
