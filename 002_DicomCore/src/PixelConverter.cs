@@ -220,7 +220,6 @@ internal static class PixelConverter
             else if (bpsPerSample <= 2)
             {
                 int count = Math.Min(total, bytes.Length / bpsPerSample);
-                int s = (int)shift;
                 uint m = (uint)mask;
                 uint sb = (uint)signBit;
                 // Signed samples are stored in two's complement within `bits`, so a set sign bit
@@ -230,7 +229,7 @@ internal static class PixelConverter
                 for (int i = 0; i < count; i++)
                 {
                     uint raw = bpsPerSample == 1 ? bytes[i] : (littleEndian ? BinaryPrimitives.ReadUInt16LittleEndian(bytes[(i * 2)..]) : BinaryPrimitives.ReadUInt16BigEndian(bytes[(i * 2)..]));
-                    uint value = (raw >> s) & m;
+                    uint value = (raw >> shift) & m;
                     gray[i] = (signed && (value & sb) != 0) ? (int)(value - range) : (int)value;
                 }
             }
@@ -242,7 +241,7 @@ internal static class PixelConverter
                     // Values at or above 2^31 cannot fit an int, so unsigned ones saturate at
                     // int.MaxValue instead of wrapping negative.
                     if (signed && (v & signBit) != 0) gray[p] = (int)(v - mask - 1);
-                    else gray[p] = (int)Math.Min(v, 0x7FFFFFFFUL);
+                    else gray[p] = (int)Math.Min(v, int.MaxValue);
                 }
             }
             return new DecodedFrame(desc.Columns, desc.Rows, gray);
@@ -325,7 +324,7 @@ internal static class PixelConverter
             // decides masking and sign.
             int bits = Math.Min(desc.BitsStored, precision);
             bool signed = desc.IsSigned;
-            long mask = bits >= 32 ? unchecked((long)0xFFFFFFFFU) : (SaturatingMath.ShlI64(1, bits) - 1);
+            long mask = bits >= 32 ? 0xFFFFFFFFU : (SaturatingMath.ShlI64(1, bits) - 1);
             // The sign bit position is clamped at zero, so a zero width gives bit 0 and the mask 0
             // keeps every value at 0.
             long signBit = SaturatingMath.ShlI64(1, Math.Max(0, bits - 1));
