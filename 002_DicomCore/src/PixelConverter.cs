@@ -142,7 +142,7 @@ internal static class PixelConverter
     {
         int total = desc.PixelCount;
         photometric ??= desc.Photometric;
-        int bpsPerSample = (desc.BitsAllocated + 7) / 8;
+        int bytesPerSample = (desc.BitsAllocated + 7) / 8;
 
         if (desc.BitsAllocated == 1)
         {
@@ -157,7 +157,7 @@ internal static class PixelConverter
         bool isColor = desc.SamplesPerPixel == 3;
         if ((photometric == "YBR_FULL_422" || photometric == "YBR_PARTIAL_422") && isColor)
         {
-            if (bpsPerSample != 1) throw DicomException.UnsupportedPixelFormat("16 bit YBR 422");
+            if (bytesPerSample != 1) throw DicomException.UnsupportedPixelFormat("16 bit YBR 422");
             var rgb = new byte[checked(total * 3)];
             int srcOff = 0;
             // Partial range (Y 16 to 235, Cb and Cr 16 to 240) takes the partial-range matrix, as
@@ -198,7 +198,7 @@ internal static class PixelConverter
                 var rgb = new byte[checked(total * 3)];
                 for (int p = 0; p < total; p++)
                 {
-                    long v = (long)(SaturatingMath.ShrU32(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask);
+                    long v = (long)(SaturatingMath.ShrU32(Raw(bytes, p, bytesPerSample, littleEndian), shift) & mask);
                     // Sign-extends within the stored width. With bits 12 a masked 0x800 becomes
                     // 2048 − 4096 = −2048 before the palette lookup, so a signed palette's First
                     // can match.
@@ -211,15 +211,15 @@ internal static class PixelConverter
             var gray = new int[total];
             // Only a plain 16-bit stored, unshifted layout takes the bulk path. Any shift or
             // narrower BitsStored needs the per-sample mask below.
-            if (bpsPerSample == 2 && shift == 0 && bits == 16)
+            if (bytesPerSample == 2 && shift == 0 && bits == 16)
             {
                 // Truncated input leaves the remaining pixels at 0, not an exception.
                 int countFast = Math.Min(total, bytes.Length / 2);
                 ConvertFast16(bytes, gray, countFast, littleEndian, signed);
             }
-            else if (bpsPerSample <= 2)
+            else if (bytesPerSample <= 2)
             {
-                int count = Math.Min(total, bytes.Length / bpsPerSample);
+                int count = Math.Min(total, bytes.Length / bytesPerSample);
                 uint m = (uint)mask;
                 uint sb = (uint)signBit;
                 // Signed samples are stored in two's complement within `bits`, so a set sign bit
@@ -228,7 +228,7 @@ internal static class PixelConverter
                 int range = (int)m + 1;
                 for (int i = 0; i < count; i++)
                 {
-                    uint raw = bpsPerSample == 1 ? bytes[i] : (littleEndian ? BinaryPrimitives.ReadUInt16LittleEndian(bytes[(i * 2)..]) : BinaryPrimitives.ReadUInt16BigEndian(bytes[(i * 2)..]));
+                    uint raw = bytesPerSample == 1 ? bytes[i] : (littleEndian ? BinaryPrimitives.ReadUInt16LittleEndian(bytes[(i * 2)..]) : BinaryPrimitives.ReadUInt16BigEndian(bytes[(i * 2)..]));
                     uint value = (raw >> shift) & m;
                     gray[i] = (signed && (value & sb) != 0) ? (int)(value - range) : (int)value;
                 }
@@ -237,7 +237,7 @@ internal static class PixelConverter
             {
                 for (int p = 0; p < total; p++)
                 {
-                    ulong v = SaturatingMath.ShrU64(Raw(bytes, p, bpsPerSample, littleEndian), shift) & mask;
+                    ulong v = SaturatingMath.ShrU64(Raw(bytes, p, bytesPerSample, littleEndian), shift) & mask;
                     // Values at or above 2^31 cannot fit an int, so unsigned ones saturate at
                     // int.MaxValue instead of wrapping negative.
                     if (signed && (v & signBit) != 0) gray[p] = (int)(v - mask - 1);
@@ -255,7 +255,7 @@ internal static class PixelConverter
         // shifted by 4 gives 255.
         long shift8 = Math.Max(0, desc.BitsStored - 8);
         var rgbOut = new byte[checked(total * 3)];
-        if (bpsPerSample == 1 && shift8 == 0)
+        if (bytesPerSample == 1 && shift8 == 0)
         {
             // Fast path: 8-bit YBR/RGB source, indexed directly instead of through Raw().
             for (int p = 0; p < total; p++)
@@ -276,7 +276,7 @@ internal static class PixelConverter
                     long idx = planar == 1 ? (long)k * total + p : (long)p * spp + k;
                     // Indices past int range cannot be read through Raw and read as 0. Raw also
                     // returns 0 past the end of the buffer.
-                    uint v = idx > int.MaxValue ? 0 : SaturatingMath.ShrU32(Raw(bytes, (int)idx, bpsPerSample, littleEndian), shift8);
+                    uint v = idx > int.MaxValue ? 0 : SaturatingMath.ShrU32(Raw(bytes, (int)idx, bytesPerSample, littleEndian), shift8);
                     rgbOut[p * 3 + k] = (byte)Math.Min(v, 255U);
                 }
         }
