@@ -239,16 +239,16 @@ namespace DicomCore
                 while (index <= w)
                 {
                     int a = cur[index - 1];
-                    int c = prev[index];
-                    int b = prev[index - 1];
+                    int b = prev[index];
+                    int c = prev[index - 1];
                     int d = prev[index + 1];
-                    int q1 = Quantize(d - c);
-                    int q2 = Quantize(c - b);
-                    int q3 = Quantize(b - a);
+                    int q1 = Quantize(d - b);
+                    int q2 = Quantize(b - c);
+                    int q3 = Quantize(c - a);
                     int q = (q1 * 9 + q2) * 9 + q3;
                     if (q != 0)
                     {
-                        cur[index] = DecodeRegular(ref r, q, a, c, b);
+                        cur[index] = DecodeRegular(ref r, q, a, b, c);
                         index++;
                     }
                     else
@@ -316,20 +316,20 @@ namespace DicomCore
                 for (int i = 0; i < run; i++) cur[start + i] = ra;
                 if (run == rem) return run;
                 int pos = start + run;
-                int c = prev[pos];
-                int rb;
-                if (Math.Abs(ra - c) <= near)
+                int rb = prev[pos];
+                int rx;
+                if (Math.Abs(ra - rb) <= near)
                 {
                     int err = DecodeRIError(ref r, 1, runSlot);
-                    rb = Fix(ra + err * (2 * near + 1));
+                    rx = Fix(ra + err * (2 * near + 1));
                 }
                 else
                 {
                     int err = DecodeRIError(ref r, 0, runSlot);
-                    int sign = (c - ra) >= 0 ? 1 : -1;
-                    rb = Fix(c + sign * err * (2 * near + 1));
+                    int sign = (rb - ra) >= 0 ? 1 : -1;
+                    rx = Fix(rb + sign * err * (2 * near + 1));
                 }
-                cur[pos] = rb;
+                cur[pos] = rx;
                 if (runIndex[runSlot] > 0) runIndex[runSlot]--;
                 return run + 1;
             }
