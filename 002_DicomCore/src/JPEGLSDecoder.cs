@@ -344,13 +344,13 @@ namespace DicomCore
                 int em = mapped + ctx.RiType;
                 bool parity = (em & 1) == 1;
                 int errVal = (em + (parity ? 1 : 0)) / 2;
-                int sign = !(k == 0 && 2 * ctx.NegativeErrorCount < ctx.SampleCount) == parity ? -errVal : errVal;
-                if (sign < 0) ctx.NegativeErrorCount++;
+                int signedErr = !(k == 0 && 2 * ctx.NegativeErrorCount < ctx.SampleCount) == parity ? -errVal : errVal;
+                if (signedErr < 0) ctx.NegativeErrorCount++;
                 ctx.AccumulatedMagnitude += (mapped + 1 - ctx.RiType) >> 1;
                 if (ctx.AccumulatedMagnitude > MaxContextA) throw DicomException.DecodeFailed("Invalid JPEG-LS stream");
                 if (ctx.SampleCount == reset) { ctx.AccumulatedMagnitude >>= 1; ctx.SampleCount >>= 1; ctx.NegativeErrorCount >>= 1; }
                 ctx.SampleCount++;
-                return sign;
+                return signedErr;
             }
         }
 
