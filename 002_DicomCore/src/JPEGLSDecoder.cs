@@ -191,10 +191,9 @@ namespace DicomCore
             [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
             private int Fix(int v)
             {
-                int x = v;
                 int rangeValue = range * (2 * near + 1);
-                if (x < -near) x += rangeValue; else if (x > maxVal + near) x -= rangeValue;
-                return Math.Min(Math.Max(x, 0), maxVal);
+                if (v < -near) v += rangeValue; else if (v > maxVal + near) v -= rangeValue;
+                return Math.Min(Math.Max(v, 0), maxVal);
             }
 
             internal unsafe int Decode(byte* data, int dataCount, int start, int[] comps, int restartInterval, int[] samples)
