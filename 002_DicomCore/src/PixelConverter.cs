@@ -162,7 +162,7 @@ internal static class PixelConverter
             int srcOff = 0;
             // Partial range (Y 16 to 235, Cb and Cr 16 to 240) takes the partial-range matrix, as
             // YBR_PARTIAL_420 does below.
-            Action<byte, byte, byte, byte[], int> toRgb = photometric == "YBR_PARTIAL_422" ? ColorSpace.YbrPartialToRGB : ColorSpace.YbrToRGB;
+            Action<byte, byte, byte, byte[], int> toRgb = photometric == "YBR_PARTIAL_422" ? ColorSpace.YbrPartialToRGB : ColorSpace.YbrFullToRGB;
             // YBR 422 packs two pixels as Y0 Y1 Cb Cr in four bytes, sharing one chroma pair. The
             // loop stops early when fewer than four bytes remain, leaving the rest of the frame
             // black.
@@ -379,7 +379,7 @@ internal static class PixelConverter
 internal static class ColorSpace
 {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    internal static void YbrToRGB(byte y, byte cb, byte cr, byte[] output, int i)
+    internal static void YbrFullToRGB(byte y, byte cb, byte cr, byte[] output, int i)
     {
         // Chroma is centred on 128, so it is offset to signed before the full-range YCbCr to RGB
         // matrix is applied.
@@ -392,7 +392,7 @@ internal static class ColorSpace
     internal static void YbrFullToRGBInPlace(byte[] rgb)
     {
         for (int i = 0; i + 2 < rgb.Length; i += 3)
-            YbrToRGB(rgb[i], rgb[i + 1], rgb[i + 2], rgb, i);
+            YbrFullToRGB(rgb[i], rgb[i + 1], rgb[i + 2], rgb, i);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
