@@ -98,7 +98,7 @@ namespace DicomCore
             var reader = new JPEGBitReader(data, dataCount, start);
             int initial = (int)SaturatingMath.ShlI64(1L, Math.Max(0, f.Precision - pt - 1));
             int restartCount = 0;
-            bool first = true, firstInRow = true;
+            bool firstLine = true, firstSample = true;
 
             var ctables = new HuffmanTable[comps.Length];
             for (int k = 0; k < comps.Length; k++) ctables[k] = tables[comps[k].td];
@@ -113,7 +113,7 @@ namespace DicomCore
                         {
                             reader.Restart();
                             restartCount = 0;
-                            first = true; firstInRow = true;
+                            firstLine = true; firstSample = true;
                         }
                         for (int k = 0; k < comps.Length; k++)
                         {
@@ -125,8 +125,8 @@ namespace DicomCore
                             else diff = reader.ReceiveExtend(t);
 
                             int pred;
-                            if (firstInRow) pred = initial;
-                            else if (first || y == 0)
+                            if (firstSample) pred = initial;
+                            else if (firstLine || y == 0)
                             {
                                 pred = x > 0 ? sp[idx - ncomp] : sp[idx - width * ncomp];
                             }
@@ -150,10 +150,10 @@ namespace DicomCore
                             }
                             sp[idx] = (pred + diff) & 0xFFFF;
                         }
-                        firstInRow = false;
+                        firstSample = false;
                         restartCount++;
                     }
-                    first = false;
+                    firstLine = false;
                 }
             }
             if (pt > 0)
