@@ -492,13 +492,13 @@ internal sealed class CodestreamDecoder
                         throw Jpeg2000Math.Error("invalid progression order change");
                     }
 
-                    p.Pocs.Add(new CellRegion
+                    p.Pocs.Add(new ProgressionChange
                     {
-                        RowStart = rs,
-                        ColumnStart = cs,
-                        LineEnd = lye,
-                        RowEnd = re,
-                        ColumnEnd = ce,
+                        ResolutionStart = rs,
+                        ComponentStart = cs,
+                        LayerEnd = lye,
+                        ResolutionEnd = re,
+                        ComponentEnd = ce,
                         Order = po
                     });
                 }
@@ -595,7 +595,7 @@ internal sealed class CodestreamDecoder
 
         if (t.Pocs.Count > 0)
         {
-            p.Pocs = new List<CellRegion>(t.Pocs);
+            p.Pocs = new List<ProgressionChange>(t.Pocs);
         }
 
         return p;
@@ -871,19 +871,19 @@ internal sealed class CodestreamDecoder
         }
 
         // a bit stream with no POC markers is one progression carrying the codestream's default order
-        List<CellRegion> progression = prm.Pocs;
+        List<ProgressionChange> progression = prm.Pocs;
         if (progression.Count == 0)
         {
             // Without POC, one progression covers every layer, resolution and component in the
             // default order.
-            progression = [new CellRegion { RowStart = 0, ColumnStart = 0, LineEnd = prm.Layers, RowEnd = maxRes, ColumnEnd = numComps, Order = prm.Order }];
+            progression = [new ProgressionChange { ResolutionStart = 0, ComponentStart = 0, LayerEnd = prm.Layers, ResolutionEnd = maxRes, ComponentEnd = numComps, Order = prm.Order }];
         }
 
         List<OrderEntry> pending = [];
-        foreach (CellRegion q in progression)
+        foreach (ProgressionChange q in progression)
         {
-            int rs = q.RowStart, re = Math.Min(q.RowEnd, maxRes), cs = q.ColumnStart, ce = Math.Min(q.ColumnEnd, numComps);
-            int le = Math.Min(q.LineEnd, prm.Layers);
+            int rs = q.ResolutionStart, re = Math.Min(q.ResolutionEnd, maxRes), cs = q.ComponentStart, ce = Math.Min(q.ComponentEnd, numComps);
+            int le = Math.Min(q.LayerEnd, prm.Layers);
             if (rs >= re || cs >= ce || le <= 0)
             {
                 continue;

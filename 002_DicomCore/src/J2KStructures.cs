@@ -62,7 +62,7 @@ internal sealed class CodingParameters
     public Dictionary<int, QuantizationStyle> Qccs = new();
     // RGN ROI shifts per component
     public Dictionary<int, int> Rgn = new();
-    public List<CellRegion> Pocs = [];
+    public List<ProgressionChange> Pocs = [];
 
     /// <summary>
     /// The dictionaries and the POC list are copied, but Cod and Qcd are shared. A tile that
