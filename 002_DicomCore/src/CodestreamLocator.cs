@@ -12,7 +12,7 @@ internal static class CodestreamLocator
         => ((long)b[p] << 24) | ((long)b[p + 1] << 16) | ((long)b[p + 2] << 8) | b[p + 3];
 
     /// <summary>Locates the contiguous codestream in an encapsulated fragment (raw codestream or JP2 box file).</summary>
-    internal static (int Offset, int Length) CodestreamRange(byte[] b)
+    internal static (int Offset, int End) CodestreamRange(byte[] b)
     {
         // A raw codestream starts with SOC (FF4F) and then SIZ (FF51).
         if (b.Length >= 4 && b[0] == 0xFF && b[1] == 0x4F && b[2] == 0xFF && b[3] == 0x51)
@@ -54,8 +54,6 @@ internal static class CodestreamLocator
                     // array.
                     long end = Math.Min(b.Length, pos + len);
                     if (cs + 4 > end || b[cs] != 0xFF || b[cs + 1] != 0x4F) break;
-                    // The second value is the end offset, not a length, even though the tuple
-                    // names it Length.
                     return ((int)cs, (int)end);
                 }
                 pos += len;

@@ -101,7 +101,7 @@ internal sealed class TileHeader
     /// <summary>
     /// These are byte ranges of the tile-part data in the source array.
     /// </summary>
-    public List<(int Offset, int Length)> Parts = [];
+    public List<(int Start, int End)> Parts = [];
     public List<byte> PackedHeaders = [];
 }
 

@@ -9,10 +9,10 @@ internal static class JPEG2000Decoder
     /// <summary>Locates the codestream in the fragment and decodes it.</summary>
     internal static CodecImage Decode(byte[] data)
     {
-        (int off, int length) = CodestreamLocator.CodestreamRange(data);
-        // Offset and length come from the locator, and the decoder reads only that range of the
+        (int off, int end) = CodestreamLocator.CodestreamRange(data);
+        // Offset and end come from the locator, and the decoder reads only that range of the
         // array.
-        var decoder = new CodestreamDecoder(data, off, length);
+        var decoder = new CodestreamDecoder(data, off, end);
         return decoder.Decode();
     }
 }
