@@ -202,7 +202,7 @@ internal struct CodeBlockState
                 // meaning none is significant and none has a significant neighbour.
                 if (rows == 4 && ns[x0] == 0 && ns[x0 + stride] == 0 && ns[x0 + 2 * stride] == 0 && ns[x0 + 3 * stride] == 0)
                 {
-                    if (mq.Decode(ctx + 17) == 0)
+                    if (mq.Decode(ctx + ContextTables.CtxRunLength) == 0)
                     {
                         ++x0;
                         // A zero run symbol means all four samples stay insignificant in this
@@ -210,8 +210,8 @@ internal struct CodeBlockState
                         continue;
                     }
                     // Two uniform symbols give the row of the first significant coefficient.
-                    var j = mq.Decode(ctx + 18) << 1;
-                    j |= mq.Decode(ctx + 18);
+                    var j = mq.Decode(ctx + ContextTables.CtxUniform) << 1;
+                    j |= mq.Decode(ctx + ContextTables.CtxUniform);
                     var idx = x0 + j * stride;
                     var sign = DecodeSign(ref mq, idx, Causal && j == 3);
                     mag[idx] = half;
@@ -342,8 +342,8 @@ internal sealed class BlockDecoder
         // (run) at 3, and context 18 (uniform) at 46.
         new Span<byte>(ctx, 19).Clear();
         *ctx = 8;
-        ctx[17] = 6;
-        ctx[18] = 92;
+        ctx[ContextTables.CtxRunLength] = 6;
+        ctx[ContextTables.CtxUniform] = 92;
     }
 
     public unsafe void Decode(List<int> segEnds, List<int> segPasses, int w, int h, int planes, int orientation, int style)
@@ -423,7 +423,7 @@ internal sealed class BlockDecoder
                         {
                             // The four segmentation symbols are read only to advance the decoder,
                             // and their values are not used.
-                            b.Decode(ctx + 18);  // Segmentation symbols
+                            b.Decode(ctx + ContextTables.CtxUniform);  // Segmentation symbols
                         }
                     }
                 }
