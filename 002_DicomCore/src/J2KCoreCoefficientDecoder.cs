@@ -395,8 +395,6 @@ internal sealed class BlockDecoder
             var raw = (style & 1) != 0 && sinceRaw >= 10 && (sinceRaw - 10) % 3 != 2;
             var mqState = new MqDecoder(data, start, stop, mq);
             var rawState = new RawBitReader(data, start, stop);
-            var b = mqState;
-            var r = rawState;
 
             for (var passes = segPasses[s]; --passes >= 0; pass = pass == 2 ? 0 : pass + 1)
             {
@@ -408,22 +406,22 @@ internal sealed class BlockDecoder
 
                 if (pass == 0)
                 {
-                    c.SignificancePass(ref b, ref r, raw, plane);
+                    c.SignificancePass(ref mqState, ref rawState, raw, plane);
                 }
                 else if (pass == 1)
                 {
-                    c.RefinementPass(ref b, ref r, raw, plane);
+                    c.RefinementPass(ref mqState, ref rawState, raw, plane);
                 }
                 else
                 {
-                    c.CleanupPass(ref b, plane);
+                    c.CleanupPass(ref mqState, plane);
                     if (segment)
                     {
                         for (var i = 0; i < 4; i++)
                         {
                             // The four segmentation symbols are read only to advance the decoder,
                             // and their values are not used.
-                            b.Decode(ctx + ContextTables.CtxUniform);  // Segmentation symbols
+                            mqState.Decode(ctx + ContextTables.CtxUniform);  // Segmentation symbols
                         }
                     }
                 }
