@@ -295,10 +295,10 @@ internal sealed class CodestreamDecoder
         }
 
         // guard against absurd images (memory safety for malformed data)
-        long pxl = xsiz - xosiz, pxh = ysiz - yosiz;
+        long width = xsiz - xosiz, height = ysiz - yosiz;
         // Size caps bound memory for malformed headers: each side at most 2^20, area at most 2^28,
         // samples over all components at most 2^29.
-        if (pxl > 1 << 20 || pxh > 1 << 20 || pxl * pxh > 1 << 28 || pxl * pxh * n > 1 << 29)
+        if (width > 1 << 20 || height > 1 << 20 || width * height > 1 << 28 || width * height * n > 1 << 29)
         {
             throw Jpeg2000Math.Error("image too large");
         }
@@ -941,17 +941,17 @@ internal sealed class CodestreamDecoder
                     {
                         TileComponent tc = tcs[c];
                         ComponentInfo comp = comps[c];
-                        int pows = tc.Resolutions.Count;
-                        if (rs >= pows)
+                        int resolutionCount = tc.Resolutions.Count;
+                        if (rs >= resolutionCount)
                         {
                             continue;
                         }
 
-                        int top = Math.Min(re, pows);
+                        int top = Math.Min(re, resolutionCount);
                         for (int r = rs; r < top; r++)
                         {
                             Resolution res = tc.Resolutions[r];
-                            int shift = pows - 1 - r;
+                            int shift = resolutionCount - 1 - r;
                             for (int py = 0; py < res.NumPrecinctsHigh; py++)
                             {
                                 // Precinct origins are mapped back to reference-grid coordinates
@@ -1103,8 +1103,8 @@ internal sealed class CodestreamDecoder
                         continue;
                     }
 
-                    TagTree? tagTree = slot.Inclusion, pltTree = slot.ZeroPlanes;
-                    if (tagTree is null || pltTree is null)
+                    TagTree? inclusionTree = slot.Inclusion, zeroPlaneTree = slot.ZeroPlanes;
+                    if (inclusionTree is null || zeroPlaneTree is null)
                     {
                         continue;
                     }
@@ -1127,7 +1127,7 @@ internal sealed class CodestreamDecoder
                             // On a code-block's first inclusion the inclusion tag tree is queried
                             // against threshold layer+1. Once included, a single bit signals
                             // whether the block contributes in this layer.
-                            if (firstIn ? tagTree.Decode(index, e.Layer + 1, ref bits) : bits.Bit() == 1)
+                            if (firstIn ? inclusionTree.Decode(index, e.Layer + 1, ref bits) : bits.Bit() == 1)
                             {
                                 if (firstIn)
                                 {
@@ -1136,7 +1136,7 @@ internal sealed class CodestreamDecoder
                                     // raising the threshold until the node resolves. More than 74
                                     // is treated as corrupt so a bad stream cannot loop without
                                     // end.
-                                    while (!pltTree.Decode(index, zp, ref bits))
+                                    while (!zeroPlaneTree.Decode(index, zp, ref bits))
                                     {
                                         zp++;
                                         if (zp > 74)
@@ -1151,7 +1151,7 @@ internal sealed class CodestreamDecoder
                                         break;
                                     }
 
-                                    block.ZeroPlanes = pltTree.ValueAt(index);
+                                    block.ZeroPlanes = zeroPlaneTree.ValueAt(index);
                                     block.Included = true;
                                 }
 
