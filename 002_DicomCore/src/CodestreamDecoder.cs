@@ -205,7 +205,7 @@ internal sealed class CodestreamDecoder
                 else if (m == 0xFF61)
                 {
                     r.U8();
-                    t.PackedHeaders.AddRange((ReadOnlySpan<byte>)bytes.AsSpan(r.Pos, r.End - r.Pos));
+                    t.PackedHeaders.AddRange(bytes.AsSpan(r.Pos, r.End - r.Pos));
                     t.HasPacked = true;
                 }
 
