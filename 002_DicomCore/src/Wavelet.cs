@@ -108,8 +108,8 @@ internal static class Wavelet
         {
             return;
         }
-        var maxDimension = resolutions[^1];
-        var maxSize = (int)Math.Max(Math.Max(maxDimension.TileResX1 - maxDimension.TileResX0, maxDimension.TileResY1 - maxDimension.TileResY0), 1);
+        var full = resolutions[^1];
+        var maxSize = (int)Math.Max(Math.Max(full.TileResX1 - full.TileResX0, full.TileResY1 - full.TileResY0), 1);
         var line = new int[maxSize + 8];
         fixed (int* ln = line)
         {
@@ -166,8 +166,8 @@ internal static class Wavelet
         {
             return;
         }
-        var maxDimension = resolutions[^1];
-        var maxSize = (int)Math.Max(Math.Max(maxDimension.TileResX1 - maxDimension.TileResX0, maxDimension.TileResY1 - maxDimension.TileResY0), 1);
+        var full = resolutions[^1];
+        var maxSize = (int)Math.Max(Math.Max(full.TileResX1 - full.TileResX0, full.TileResY1 - full.TileResY0), 1);
         var line = new float[maxSize + 8];
         fixed (float* ln = line)
         {
