@@ -179,7 +179,7 @@ internal sealed class TagBrowserView : DockPanel
         // Nothing is built while the panel is hidden. Turning ShowTags on raises a change that
         // rebuilds.
         if (!_state.ShowTags) return;
-        var image = (_state.CurrentRef as FrameRef?)?.Item;
+        var image = _state.CurrentRef?.Item;
         if (image == null)
         {
             _nodes = new();
