@@ -88,8 +88,8 @@ internal sealed class MainWindow : Window
         var settings = Settings.Shared;
         // Stored sizes below the minimum window size are raised to it, so a saved 0 or a tiny size
         // still opens a usable window.
-        Width = Math.Max(settings.WindowWidth, 900);
-        Height = Math.Max(settings.WindowHeight, 600);
+        Width = Math.Max(settings.WindowWidth, MinWidth);
+        Height = Math.Max(settings.WindowHeight, MinHeight);
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         if (settings.WindowMaximized)
             WindowState = WindowState.Maximized;
