@@ -257,9 +257,8 @@ internal sealed class OverlayView : Grid
         }
         // The row vector points right and the column vector points down, so the top edge faces the
         // negated column and the left edge the negated row.
-        var top = Neg(c);
         return (
-            PatientOrientation.Label(top),
+            PatientOrientation.Label(Neg(c)),
             PatientOrientation.Label(c),
             PatientOrientation.Label(Neg(r)),
             PatientOrientation.Label(r));
