@@ -31,7 +31,7 @@ internal sealed class ActivationView : ScrollViewer
             // of the license found on disk.
             case LicenseState.OtherComputer other:
                 panel.Children.Add(Heading(L.T("License of another computer")));
-                panel.Children.Add(Blurb(L.F("License no. {0} of {1} is valid only on the computer it was issued for.\nTo use DICOM View on this computer, request a license transfer at {2} quoting the code of this computer.", other.License.SerialString, other.License.Licensee, "info@vendor.example")));
+                panel.Children.Add(Blurb(L.F("License no. {0} of {1} is valid only on the computer it was issued for.\nTo use DICOM View on this computer, request a license transfer at {2} quoting the code of this computer.", other.License.SerialString, other.License.Licensee, Product.SupportEmail)));
                 break;
             case LicenseState.TrialExpired:
                 panel.Children.Add(Heading(L.T("The trial period has ended")));
@@ -42,7 +42,7 @@ internal sealed class ActivationView : ScrollViewer
                 panel.Children.Add(new TextBlock { Text = EditionInfo.Title, FontSize = 18, FontWeight = FontWeight.Medium, TextAlignment = TextAlignment.Center });
                 panel.Children.Add(Blurb(L.T("For teachers, practices and companies: a perpetual license for this computer. Schools and universities with several workstations: School Edition.")));
 
-                var trial = new Button { Content = new TextBlock { Text = L.F("Free trial for {0} days", 15), FontSize = 16, FontWeight = FontWeight.SemiBold }, Padding = new Thickness(28, 10), HorizontalAlignment = HorizontalAlignment.Center, IsDefault = true };
+                var trial = new Button { Content = new TextBlock { Text = L.F("Free trial for {0} days", Product.TrialDays), FontSize = 16, FontWeight = FontWeight.SemiBold }, Padding = new Thickness(28, 10), HorizontalAlignment = HorizontalAlignment.Center, IsDefault = true };
                 trial.Classes.Add("accent");
                 // The view does not replace itself here; whatever swaps the screen has to react to
                 // the manager's state change.
@@ -88,7 +88,7 @@ internal sealed class MachineCodeView : Border
         Padding = new Thickness(12);
         CornerRadius = new CornerRadius(8);
         Background = new SolidColorBrush(Color.FromArgb(22, 128, 128, 128));
-        ToolTip.SetTip(this, L.F("The license is single-seat: it is issued for this computer. If you buy from the website without going through the app, send this code to {0}.", "info@vendor.example"));
+        ToolTip.SetTip(this, L.F("The license is single-seat: it is issued for this computer. If you buy from the website without going through the app, send this code to {0}.", Product.SupportEmail));
 
         var icon = Ui.Icon("IconComputer", 28);
         icon.Opacity = 0.7;
@@ -160,7 +160,7 @@ internal sealed class LicenseEntryView : StackPanel
             Ui.Button(L.T("Open License File…"), () => OpenFile(), accent: false),
             Ui.Button(L.T("License Agreement"), LicenseUi.OpenLicenseAgreement, accent: false),
             Ui.Button(L.T("Buy a License"), licenses.OpenStore, accent: false),
-            Ui.Button(L.T("School Edition"), () => Platform.OpenUrl("https://software.vendor.example/dicom-view/#scuola"), accent: false));
+            Ui.Button(L.T("School Edition"), () => Platform.OpenUrl(Product.SchoolUrl), accent: false));
 
         var buttons = new DockPanel();
         DockPanel.SetDock(activate, Dock.Right);
