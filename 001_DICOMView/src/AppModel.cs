@@ -106,12 +106,12 @@ internal sealed class AppModel : Observable
 		// This matrix maps source pixels to output pixels: centre the source, stretch, mirror,
 		// rotate, then move to the output centre. It is inverted so each output pixel can look up
 		// its source.
-		var inverse = Avalonia.Matrix.CreateTranslation(-w / 2.0, -h / 2.0)
+		var forward = Avalonia.Matrix.CreateTranslation(-w / 2.0, -h / 2.0)
 						* Avalonia.Matrix.CreateScale(1, aspect)
 						* Avalonia.Matrix.CreateScale(flipH ? -1 : 1, flipV ? -1 : 1)
 						* Avalonia.Matrix.CreateRotation(rotation * System.Math.PI / 2)
 						* Avalonia.Matrix.CreateTranslation(outW / 2.0, outH / 2.0);
-		var transform = inverse.Invert();
+		var transform = forward.Invert();
 		var src = img.Pixels;
 		var dest = new byte[outW * outH * comp];
 		for (int y = 0; y < outH; y++)
