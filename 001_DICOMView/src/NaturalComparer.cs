@@ -22,14 +22,14 @@ internal sealed class NaturalComparer : IComparer<string>
             if (char.IsDigit(a[i]) && char.IsDigit(b[j]))
             {
                 var startA = i;
-                var startJ = j;
+                var startB = j;
                 while (i < a.Length && char.IsDigit(a[i])) i++;
                 while (j < b.Length && char.IsDigit(b[j])) j++;
                 // Leading zeros are dropped so "007" and "7" compare as equal numbers; once
                 // trimmed, a longer digit run is a larger number, so no parse is needed and long
                 // runs cannot overflow.
                 var na = a[startA..i].TrimStart('0');
-                var nb = b[startJ..j].TrimStart('0');
+                var nb = b[startB..j].TrimStart('0');
                 if (na.Length != nb.Length) return na.Length.CompareTo(nb.Length);
                 var c = string.CompareOrdinal(na, nb);
                 if (c != 0) return c;
