@@ -91,7 +91,7 @@ internal sealed class ImageItem
         private readonly System.Threading.Lock _lock = new();
 }
 
-/// <summary>An image referred to as an item and a frame. Hashable for undo and cache use.</summary>
+/// <summary>An image referred to as an item and a frame. Hashable, as the key of the measurements and of the decoded-frame cache.</summary>
 internal readonly record struct FrameRef(ImageItem Item, int Frame)
 {
 	/// <summary>Compares the items by reference and the frames.</summary>
